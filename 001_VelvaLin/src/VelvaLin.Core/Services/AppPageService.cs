@@ -1,0 +1,5 @@
+namespace VelvaLin.Core.Services;
+
+internal sealed class AppPageService
+{
+}

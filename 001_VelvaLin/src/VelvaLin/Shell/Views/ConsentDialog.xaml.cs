@@ -1,0 +1,50 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using VelvaLin.Shell.ViewModels;
+
+namespace VelvaLin.Shell.Views;
+
+// Согласие на шаг установки. Диалог — наложение, а не переключение корневого представления.
+public partial class ConsentDialog : UserControl
+{
+    // per components.json modal.animation «base».
+    private static readonly TimeSpan AppearDuration = TimeSpan.FromMilliseconds(150);
+
+    public ConsentDialog()
+    {
+        InitializeComponent();
+        IsVisibleChanged += (_, e) =>
+        {
+            if (!(e.NewValue is bool shown) || !shown) return;
+            Overlay.BeginAnimation(OpacityProperty, CreateAnimation(0d, 1d));
+            DialogShift.BeginAnimation(TranslateTransform.YProperty, CreateAnimation(4d, 0d));
+            // Фокус на кнопке согласия, когда визуал уже построен.
+            Dispatcher.BeginInvoke(new Action(() => { if (IsVisible) Keyboard.Focus(AcceptButton); }), System.Windows.Threading.DispatcherPriority.Loaded);
+        };
+    }
+
+    // Плавный переход по сплайну за AppearDuration; по окончании анимация снимается.
+    private static DoubleAnimationUsingKeyFrames CreateAnimation(double from, double to)
+    {
+        var animation = new DoubleAnimationUsingKeyFrames { FillBehavior = FillBehavior.Stop };
+        animation.KeyFrames.Add(new DiscreteDoubleKeyFrame(from, KeyTime.FromTimeSpan(TimeSpan.Zero)));
+        animation.KeyFrames.Add(new SplineDoubleKeyFrame(
+            to,
+            KeyTime.FromTimeSpan(AppearDuration),
+            new KeySpline(0.25, 0.1, 0.25, 1)));
+        animation.Freeze();
+        return animation;
+    }
+
+    // Клик по подложке закрывает диалог.
+    private void OnOverlayMouseDown(object sender, MouseButtonEventArgs e)
+    {
+        if (!ReferenceEquals(e.OriginalSource, Overlay) && !ReferenceEquals(e.OriginalSource, ClickCatcher)) return;
+        (DataContext as ShellViewModel)?.ConsentCancelCommand.Execute(null);
+        e.Handled = true;
+    }
+}

@@ -1,0 +1,6 @@
+namespace VelvaLin.Updater.Abstractions;
+
+public interface IFileHasherProvider
+{
+    IFileHasher Get(string algorithm);
+}

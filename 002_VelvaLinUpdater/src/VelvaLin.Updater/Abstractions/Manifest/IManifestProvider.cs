@@ -1,0 +1,8 @@
+using VelvaLin.Updater.Models;
+
+namespace VelvaLin.Updater.Abstractions;
+
+public interface IManifestProvider
+{
+    Task<GameManifest> GetManifestAsync(CancellationToken ct);
+}

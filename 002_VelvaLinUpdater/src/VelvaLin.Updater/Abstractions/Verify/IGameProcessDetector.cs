@@ -1,0 +1,6 @@
+namespace VelvaLin.Updater.Abstractions;
+
+public interface IGameProcessDetector
+{
+    bool IsGameRunning(string clientDirectory);
+}

@@ -1,0 +1,10 @@
+namespace VelvaLin.Updater.Options;
+
+/// <summary>
+/// Payload form of a manifest file's pieces.
+/// </summary>
+public enum PackageFormat
+{
+    Raw,
+    Zip
+}
