@@ -31,7 +31,7 @@ public static class ContentMapper
     };
 
     public static IReadOnlyList<NewsItem> ToNews(IEnumerable<LauncherContent.FeedEntry> feed) =>
-        feed.Where(f => f.Title.Ru != null || f.Title.En != null)
+        feed.Where(f => Both(f.Title) != null)
             .Select(f =>
             {
                 var id = "feed-" + f.Id;
@@ -39,7 +39,7 @@ public static class ContentMapper
                 var date = DateOnly.FromDateTime(DateTime.SpecifyKind(f.PublishedAt, DateTimeKind.Utc).ToLocalTime());
                 var category = Categories.GetValueOrDefault(f.Category, Categories["news"]);
 
-                var title = Both(f.Title);
+                var title = Both(f.Title)!;
                 var lead = Both(f.Lead);
                 IReadOnlyList<LocalizedText> body = lead is null ? [] : [lead];
 

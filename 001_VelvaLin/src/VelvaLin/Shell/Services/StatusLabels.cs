@@ -1,15 +1,6 @@
-using VelvaLin.Core.Services.Client;
 using VelvaLin.Shell.Models;
 
 namespace VelvaLin.Shell.Services;
-
-/// <summary>Причина ошибки клиента.</summary>
-public enum ClientErrorKind
-{
-    ServerRejected,
-    PrepareFailed,
-    LauncherOrEnvironment,
-}
 
 /// <summary>
 /// Снимок состояния клиента: состояние, прогресс скачивания и ошибка.

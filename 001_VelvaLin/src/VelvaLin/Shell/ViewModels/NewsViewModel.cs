@@ -30,5 +30,5 @@ public sealed class NewsViewModel : CommunityToolkit.Mvvm.ComponentModel.Observa
             All.Add(card);
     }
 
-    public NewsItemViewModel? Find(string id) => All.FirstOrDefault(n => n.Id == id);
+    public NewsItemViewModel? Find(string id) => All.FirstOrDefault(n => n.Id == id) ?? Featured.FirstOrDefault(n => n.Id == id);
 }

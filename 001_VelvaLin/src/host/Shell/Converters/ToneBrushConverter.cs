@@ -11,7 +11,7 @@ public sealed class ToneBrushConverter : IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
-        var tone = value is StatusTone t ? t : StatusTone.Neutral;
+        var tone = value is StatusTone t ? t : StatusTone.Mute;
         var key = (parameter as string) switch
         {
             "iconBg" => tone switch

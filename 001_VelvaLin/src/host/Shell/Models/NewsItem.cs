@@ -10,6 +10,6 @@ public sealed record NewsItem(
     LocalizedText Category,
     LocalizedText Title,
     IReadOnlyList<LocalizedText> Body,
-    bool IsPatchNote,
+    bool IsPatchNote = false,
     LocalizedText? Link = null,
     string? ImageUrl = null);

@@ -33,9 +33,9 @@ public static class MockData
     [
         new(
             "rewards",
-            ImageFile: "news-rewards.png",
+            Image: "news-rewards.png",
             Date: new DateOnly(2026, 9, 21),
-            Kind: new LocalizedText("Event", "Ивент"),
+            Category: new LocalizedText("Event", "Ивент"),
             Title: new LocalizedText("September rewards", "Награды сентября"),
             Body:
             [
@@ -49,9 +49,9 @@ public static class MockData
 
         new(
             "subclass",
-            ImageFile: "news-subclass.png",
+            Image: "news-subclass.png",
             Date: new DateOnly(2026, 9, 18),
-            Kind: new LocalizedText("Feature", "Система"),
+            Category: new LocalizedText("Feature", "Система"),
             Title: new LocalizedText("Subclass system", "Система саб-классов"),
             Body:
             [
@@ -65,9 +65,9 @@ public static class MockData
 
         new(
             "weekly",
-            ImageFile: "news-weekly.png",
+            Image: "news-weekly.png",
             Date: new DateOnly(2026, 9, 17),
-            Kind: new LocalizedText("Update", "Обновление"),
+            Category: new LocalizedText("Update", "Обновление"),
             Title: new LocalizedText("Weekly update", "Еженедельное обновление"),
             Body:
             [
@@ -81,9 +81,9 @@ public static class MockData
 
         new(
             "warlord",
-            ImageFile: "hero-duel-red.jpg",
+            Image: "hero-duel-red.jpg",
             Date: new DateOnly(2026, 9, 22),
-            Kind: new LocalizedText("Balance", "Баланс"),
+            Category: new LocalizedText("Balance", "Баланс"),
             Title: new LocalizedText("Warlord, Duelist, Knights and Bards: skill fixes", "Полководец, Дуэлист, Рыцари и Барды: исправления умений"),
             Body:
             [
@@ -91,13 +91,13 @@ public static class MockData
                     "Skills were checked against their in-game descriptions. Spear Prison now hits 20 targets, Shield Charge and Power Rush deal full damage, Cantabile and Vivace apply to allies only.",
                     "Умения сверены с описаниями в игре. Тюрьма из Копий бьёт по 20 целям, Заряд Щита и Мощный Рывок бьют в полную силу, Кантабиле и Виваче достаются только союзникам."),
             ],
-            Important: true),
+            IsPatchNote: true),
 
         new(
             "weaver",
-            ImageFile: "hero-duel-icefire.jpg",
+            Image: "hero-duel-icefire.jpg",
             Date: new DateOnly(2026, 9, 21),
-            Kind: new LocalizedText("Balance", "Баланс"),
+            Category: new LocalizedText("Balance", "Баланс"),
             Title: new LocalizedText("Element Weaver: buffs, nerfs and fixes", "Дух: усиление, ослабление и исправления умений"),
             Body:
             [
@@ -105,13 +105,13 @@ public static class MockData
                     "Fire and ice vulnerabilities swapped as intended, Blossom hits much harder, Sephiroth: Master and Light Influence work as described.",
                     "Уязвимости к огню и льду поменялись местами, как задумано, Цветение бьёт в разы сильнее, Сефирот: Мастер и Влияние Света работают по описанию."),
             ],
-            Important: true),
+            IsPatchNote: true),
 
         new(
             "templar",
-            ImageFile: "banner-server-on.jpg",
+            Image: "banner-server-on.jpg",
             Date: new DateOnly(2026, 9, 20),
-            Kind: new LocalizedText("Balance", "Баланс"),
+            Category: new LocalizedText("Balance", "Баланс"),
             Title: new LocalizedText("Divine Templar: buffs, nerfs and fixes", "Божественный Храмовник: усиление, ослабление и исправления"),
             Body:
             [
@@ -119,13 +119,13 @@ public static class MockData
                     "Noble Diadem now gives P. Atk., Light Volley and Divine Guardian were reworked, Lord Knight works again.",
                     "Диадема Дворянина даёт Физ. Атк., Залп Света и Божественный Страж переработаны, Лорд-Рыцарь заработал."),
             ],
-            Important: true),
+            IsPatchNote: true),
 
         new(
             "warg",
-            ImageFile: "card-streamers.jpg",
+            Image: "card-streamers.jpg",
             Date: new DateOnly(2026, 9, 19),
-            Kind: new LocalizedText("Balance", "Баланс"),
+            Category: new LocalizedText("Balance", "Баланс"),
             Title: new LocalizedText("Warg: buffs, nerfs and fixes", "Варг: усиление, ослабление и исправления"),
             Body:
             [
@@ -133,6 +133,6 @@ public static class MockData
                     "Nimble Disarm became a group dash, wolf forms gained fear resistance and constant MP regeneration, Claw Mark and Barghest now work in PvP.",
                     "Ловкое Разоружение стало рывком по группе, облики волка получили сопротивление устрашению и восстановление MP, Метка Когтя и Баргест заработали в PvP."),
             ],
-            Important: true),
+            IsPatchNote: true),
     ];
 }
