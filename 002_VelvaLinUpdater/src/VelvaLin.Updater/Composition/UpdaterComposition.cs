@@ -36,7 +36,7 @@ public static class UpdaterComposition
         IEnumerable<IRequestDecorator>? requestDecorators = null,
         IFileUrlResolver? fileUrlResolver = null,
         TimeProvider? timeProvider = null,
-        HttpMessageHandler? httpHandler = null)
+        HttpMessageHandler? innerHandler = null)
     {
         ArgumentNullException.ThrowIfNull(options);
         ArgumentNullException.ThrowIfNull(paths);
@@ -46,9 +46,9 @@ public static class UpdaterComposition
         var requestDecoratorList = requestDecorators is null ? null : requestDecorators.ToList();
 
         var remoteHttpClient = new HttpRemoteFileClient(
-            UpdaterHttpClientFactory.Create(options, requestDecoratorList, httpHandler), options);
+            UpdaterHttpClientFactory.Create(options, requestDecoratorList, innerHandler), options);
         var fragmentedRemoteFiles = new FragmentedRemoteFileClient(
-            remoteHttpClient, UpdaterHttpClientFactory.CreateFragmented(options, requestDecoratorList, httpHandler));
+            remoteHttpClient, UpdaterHttpClientFactory.CreateFragmented(options, requestDecoratorList, innerHandler));
         IRemoteFileClient remoteFiles = fragmentedRemoteFiles;
         var mirrorProvider = new MirrorProvider(options);
         var manifestParserSelector = new ManifestParserSelector(hasher, options);
@@ -62,11 +62,10 @@ public static class UpdaterComposition
         var verificationCache = new VerificationCache(paths.VerificationCacheFile, verificationCacheWriter);
         var stateStore = new JsonFileStore<UpdaterState>(
             paths.StateFile,
-            createInitialValue: null,
-            replacer: verificationCacheWriter,
+            writer: verificationCacheWriter,
             timeProvider: clock);
         var verifier = new ClientVerifier(
-            hasher, verificationCache, options, probe: null, storageMediaProbe: new SystemStorageMediaProbe());
+            hasher, verificationCache, options, timeProvider: clock, mediaProbe: new SystemStorageMediaProbe());
 
         var fileUrlResolver1 = fileUrlResolver ?? new MirrorFileUrlResolver(mirrorProvider, options);
         var bandwidthLimiter = new TokenBucketBandwidthLimiter(clock);

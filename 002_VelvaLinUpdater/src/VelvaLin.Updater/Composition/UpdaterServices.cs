@@ -7,7 +7,7 @@ using VelvaLin.Updater.Options;
 
 namespace VelvaLin.Updater.Composition;
 
-public sealed class UpdaterServices
+public sealed record UpdaterServices
 {
     public required IGameUpdater Updater { get; init; }
 

@@ -20,6 +20,6 @@ public sealed record UpdateResult
     /// <summary>Originating exception, when one caused the failure.</summary>
     public Exception? Error { get; init; }
 
-    /// <summary>True for <see cref="UpdateOutcome.Ready"/> and <see cref="UpdateOutcome.Updated"/>.</summary>
-    public bool IsClientReady => Outcome is UpdateOutcome.Ready or UpdateOutcome.Updated;
+    /// <summary>True for <see cref="UpdateOutcome.UpToDate"/> and <see cref="UpdateOutcome.Updated"/>.</summary>
+    public bool IsClientReady => Outcome is UpdateOutcome.UpToDate or UpdateOutcome.Updated;
 }

@@ -4,35 +4,6 @@ using System.Linq;
 
 namespace VelvaLin.Updater.Models;
 
-/// <summary>Режим проверки файлов клиента.</summary>
-public enum VerifyMode
-{
-    /// <summary>Быстрая проверка.</summary>
-    Quick,
-
-    /// <summary>Полная проверка.</summary>
-    Full
-}
-
-/// <summary>Причина несоответствия файла манифесту.</summary>
-public enum MismatchReason
-{
-    /// <summary>Файла нет локально.</summary>
-    MissingLocally,
-
-    /// <summary>Локально - директория на месте файла.</summary>
-    ExpectedFileFoundDirectory,
-
-    /// <summary>Размер не совпал.</summary>
-    SizeMismatch,
-
-    /// <summary>Sha256 хеш не совпал.</summary>
-    HashMismatch,
-
-    /// <summary>Ошибка чтения (нет доступа, диск, и т.д.)</summary>
-    ReadError,
-}
-
 /// <summary>Файл, считанный с рабочей копии.</summary>
 public sealed record InstalledFile(
     string FullPath,

@@ -1,7 +1,7 @@
 using System.IO;
 using VelvaLin.Updater.Abstractions;
 using VelvaLin.Updater.Exceptions;
-using VelvaLin.Updater.Internal.ClientPaths;
+using static VelvaLin.Updater.Internal.ClientPaths;
 using VelvaLin.Updater.Models;
 using VelvaLin.Updater.Options;
 using VelvaLin.Updater.Progress;
@@ -576,7 +576,7 @@ public sealed class GameUpdater : IGameUpdater
                 FilesTotal = value.FilesTotal,
                 BytesPerSecond = speed,
                 Eta = Patching.PatchProgressTracker.EstimateEta(value.BytesTotal - value.BytesChecked, speed),
-                CurrentFile = value.CurrentFile,
+                CurrentFile = value.CurrentFile ?? string.Empty,
             });
         }
     }

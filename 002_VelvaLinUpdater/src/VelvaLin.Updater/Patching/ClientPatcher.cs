@@ -108,14 +108,14 @@ public sealed class ClientPatcher : IClientPatcher
         if (batch.Count > 0)
         {
             Directory.CreateDirectory(clientDir);
-            CreateTempDirectory(tempDir);
             RemoveStaleParts(tempDir, manifest);
+            CreateTempDirectory(tempDir);
 
             var tracker = new PatchProgressTracker(batch);
-            IFileHasher hasher = _hashers.Create(manifest.HashAlgorithm);
+            IFileHasher hasher = _hashers.Get(manifest.HashAlgorithm);
             int bulkWorkers = Math.Max(1, _options.MaxParallelDownloads);
             int smallWorkers = Math.Max(0, _options.MaxParallelSmallDownloads);
-            var (smallFiles, bulkFiles) = SplitBySize(batch, _options);
+            var (smallFiles, bulkFiles) = SplitBySize(OrderForDownload(batch), _options);
             var smallQueue = CreateQueue(smallFiles, smallWorkers);
             var bulkQueue = CreateQueue(bulkFiles, bulkWorkers);
             EnsureDiskSpace(clientDir, batch,
@@ -188,7 +188,6 @@ public sealed class ClientPatcher : IClientPatcher
         }
 
         return new PatchResult(
-            batch.Count,
             batchContext?.Installed.ToList() ?? new List<ManifestFile>(),
             batchContext?.Failed.ToList() ?? new List<FailedFile>());
     }
@@ -365,7 +364,7 @@ public sealed class ClientPatcher : IClientPatcher
         BatchContext context,
         CancellationToken ct)
     {
-        long? expectedLength = _options.PackageFormat == PackageFormat.Mcr
+        long? expectedLength = _options.PackageFormat == PackageFormat.Zip
             ? file.PackedSize
             : file.Size;
 

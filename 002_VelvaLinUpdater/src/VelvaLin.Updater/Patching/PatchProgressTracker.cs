@@ -181,10 +181,10 @@ internal sealed class PatchProgressTracker
             FilesTotal = FilesTotal,
             BytesPerSecond = bytesPerSecond,
             Eta = EstimateEta((long)Math.Min(remainingNetwork, long.MaxValue), etaBytesPerSecond),
-            CurrentFile = active.Length > 0 ? active[^1] : null,
+            CurrentFile = active.Length > 0 ? active[^1] : string.Empty,
             ActiveFiles = active,
             ActiveWorkers = active.Length,
-            Mirror = mirror,
+            Mirror = mirror ?? string.Empty,
         };
     }
 

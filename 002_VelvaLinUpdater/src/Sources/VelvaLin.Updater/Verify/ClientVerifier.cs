@@ -232,7 +232,7 @@ public sealed class ClientVerifier : IClientVerifier
         }
 
         // Обычная проверка берёт контрольную сумму из кеша по пути, длине и времени записи.
-        if (mode == VerifyMode.Standard && this._cache.TryGetHash(fullPath, length, lastWriteUtc, hasher.Algorithm, out var cachedHash))
+        if (mode == VerifyMode.Quick && this._cache.TryGetHash(fullPath, length, lastWriteUtc, hasher.Algorithm, out var cachedHash))
         {
             run.CompleteFile(expectedBytes);
             return CompareHash(file, cachedHash, fromCache: true);

@@ -8,7 +8,7 @@ public interface IClientPatcher
         GameManifest manifest,
         IReadOnlyList<ManifestFile> files,
         string clientDirectory,
-        IProgress<UpdateProgress> progress,
+        IProgress<UpdateProgress>? progress,
         CancellationToken ct);
 
     /// <summary>

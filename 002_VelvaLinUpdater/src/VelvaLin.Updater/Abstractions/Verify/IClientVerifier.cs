@@ -8,7 +8,7 @@ public interface IClientVerifier
         GameManifest manifest,
         string clientDirectory,
         VerifyMode mode,
-        Func<ManifestFile, bool> scope,
+        Func<ManifestFile, bool>? scope,
         IProgress<VerifyProgress>? progress,
         CancellationToken ct);
 }
