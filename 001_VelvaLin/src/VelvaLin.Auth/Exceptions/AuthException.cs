@@ -23,6 +23,13 @@ public sealed class InvalidCredentialsException : AuthException
 /// <summary>Аккаунт заблокирован администратором.</summary>
 public sealed class AccountBannedException : AuthException
 {
+    /// <param name="reason">Причина блокировки из ответа сервера, если он её сообщил.</param>
+    public AccountBannedException(string? reason = null)
+        : base(reason is null ? "Аккаунт заблокирован." : $"Аккаунт заблокирован: {reason}", "account_banned")
+    {
+        Reason = reason;
+    }
+
     /// <summary>Причина блокировки, если доступна.</summary>
     public string? Reason { get; }
 }
@@ -30,6 +37,13 @@ public sealed class AccountBannedException : AuthException
 /// <summary>Превышен лимит попыток входа.</summary>
 public sealed class RateLimitException : AuthException
 {
+    /// <param name="retryAfterSeconds">Через сколько секунд можно повторить вход.</param>
+    public RateLimitException(int retryAfterSeconds)
+        : base($"Слишком много попыток входа. Повторите через {retryAfterSeconds} с.", "rate_limited")
+    {
+        RetryAfterSeconds = retryAfterSeconds;
+    }
+
     /// <summary>Секунды до разблокировки.</summary>
     public int RetryAfterSeconds { get; }
 }

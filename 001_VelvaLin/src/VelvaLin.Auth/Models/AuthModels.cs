@@ -59,6 +59,14 @@ public sealed class LoginResponse
     public string? ChallengeId { get; init; }
 }
 
+/// <summary>Профиль мастер-аккаунта из ответа входа.</summary>
+public sealed class LoginProfile
+{
+    /// <summary>Идентификатор мастер-аккаунта.</summary>
+    [JsonPropertyName("id")]
+    public long Id { get; init; }
+}
+
 /// <summary>Игровой аккаунт пользователя.</summary>
 public sealed class GameAccount
 {
@@ -75,11 +83,31 @@ public sealed class GameAccount
     public string DisplayName { get; init; } = string.Empty;
 }
 
+/// <summary>Тело запроса POST /api/auth/totp: код второго шага входа.</summary>
+public sealed class TotpRequest
+{
+    [JsonPropertyName("challenge_id")]
+    public required string ChallengeId { get; init; }
+
+    [JsonPropertyName("code")]
+    public required string Code { get; init; }
+}
+
 /// <summary>Тело запроса POST /api/auth/refresh.</summary>
 public sealed class RefreshRequest
 {
     [JsonPropertyName("refresh_token")]
     public required string RefreshToken { get; init; }
+}
+
+/// <summary>Ответ POST /api/auth/refresh: новая пара токенов.</summary>
+public sealed class RefreshApiResponse
+{
+    [JsonPropertyName("access_token")]
+    public string? AccessToken { get; init; }
+
+    [JsonPropertyName("refresh_token")]
+    public string? RefreshToken { get; init; }
 }
 
 /// <summary>Тело запроса POST /api/auth/logout.</summary>

@@ -21,6 +21,9 @@ public sealed class AuthService : IAuthService
     private readonly ITokenStorage   _tokenStorage;
     private readonly IHwidService    _hwidService;
 
+    // Запомнить ли сессию: задаётся при входе; refresh без входа в этом запуске идёт от сохранённого токена.
+    private bool _rememberMe = true;
+
     public AuthService(IApiClient api, ITokenStorage tokenStorage, IHwidService hwidService)
     {
         _api          = api;
@@ -48,7 +51,7 @@ public sealed class AuthService : IAuthService
             }
         };
 
-        var resp = await _api.PostAsync<LoginRequest, LoginResponse>("/api/auth/login", req, ct);
+        var resp = await PostAuthAsync<LoginRequest>("/api/auth/login", req, ct);
 
         switch (resp.Step)
         {
@@ -72,7 +75,7 @@ public sealed class AuthService : IAuthService
     {
         var req = new TotpRequest { ChallengeId = challengeId, Code = code };
 
-        var resp = await _api.PostAsync<TotpRequest, LoginResponse>("/api/auth/totp", req, ct);
+        var resp = await PostAuthAsync<TotpRequest>("/api/auth/totp", req, ct);
 
         if (resp.Step != "authenticated")
         {
@@ -96,8 +99,9 @@ public sealed class AuthService : IAuthService
             // Сразу обновляем токен в ApiClient, чтобы следующие запросы шли с новым аксесс-токеном.
             _api.SetAccessToken(resp.AccessToken);
 
-            // Сохраняем обновлённый refresh в защищённом хранилище.
-            _tokenStorage.Save(resp.RefreshToken);
+            // Сохраняем обновлённый refresh в защищённом хранилище — только если сессию просили запомнить.
+            if (_rememberMe)
+                _tokenStorage.Save(resp.RefreshToken);
 
             return new AuthResult
             {
@@ -105,7 +109,7 @@ public sealed class AuthService : IAuthService
                 RefreshToken = resp.RefreshToken,
                 MasterId     = string.Empty,  // refresh-ответ не возвращает профиль
                 GameAccounts = new List<GameAccount>(),
-                RememberMe   = true           // уже было сохранено выше
+                RememberMe   = _rememberMe
             };
         }
         catch (ApiException ex) when (ex.StatusCode == HttpStatusCode.Unauthorized)
@@ -139,6 +143,32 @@ public sealed class AuthService : IAuthService
         }
     }
 
+    /// <summary>
+    /// POST входа/TOTP: отказы бэкенда переводятся в исключения авторизации —
+    /// 401 → неверные данные (на шаге TOTP — неверный код), 403 → блокировка, 429 → лимит попыток.
+    /// </summary>
+    private async Task<LoginResponse> PostAuthAsync<TRequest>(string path, TRequest req, CancellationToken ct)
+    {
+        try
+        {
+            return await _api.PostAsync<TRequest, LoginResponse>(path, req, ct);
+        }
+        catch (ApiException ex) when (ex.StatusCode == HttpStatusCode.Unauthorized)
+        {
+            if (req is TotpRequest)
+                throw new AuthException("Неверный TOTP-код. Попробуйте ещё раз.", "invalid_totp");
+            throw new InvalidCredentialsException();
+        }
+        catch (ApiException ex) when (ex.StatusCode == HttpStatusCode.Forbidden)
+        {
+            throw new AccountBannedException(ex.Reason);
+        }
+        catch (ApiException ex) when (ex.StatusCode == HttpStatusCode.TooManyRequests)
+        {
+            throw new RateLimitException(ex.RetryAfterSeconds ?? 60);
+        }
+    }
+
     private AuthResult HandleAuthenticated(LoginResponse resp, bool rememberMe)
     {
         if (resp.AccessToken is null || resp.RefreshToken is null || resp.Profile is null)
@@ -147,6 +177,7 @@ public sealed class AuthService : IAuthService
         }
 
         _api.SetAccessToken(resp.AccessToken);
+        _rememberMe = rememberMe;
 
         if (rememberMe)
         {
