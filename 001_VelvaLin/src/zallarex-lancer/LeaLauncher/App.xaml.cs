@@ -19,6 +19,7 @@ using VelvaLin.Updater.Diagnostics;
 using VelvaLin.Updater.Reports;
 using VelvaLin.Views;
 using Serilog;
+using SelfUpdater = VelvaLin.Core.Services.SelfUpdater;
 
 namespace VelvaLin;
 

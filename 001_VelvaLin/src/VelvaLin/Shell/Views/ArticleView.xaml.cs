@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using VelvaLin.Shell.Services;
 
 namespace VelvaLin.Shell.Views;
 
@@ -21,5 +22,11 @@ public partial class ArticleView : UserControl
         {
             if (IsLoaded && BackButton.IsVisible) BackButton.Focus();
         }), System.Windows.Threading.DispatcherPriority.Loaded);
+    }
+
+    // Ссылка записи открывается в браузере по умолчанию.
+    private void OnLinkClick(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.Tag is string url) ExternalLinks.OpenUrl(url);
     }
 }
