@@ -2,12 +2,19 @@ using System;
 using System.Globalization;
 using System.Linq;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using Visual = System.Windows.Media.Visual;
 
 namespace VelvaLin.Shell.Views;
+
+// Главная страница: серверы, избранные новости и ссылки; разметка в XAML.
+public partial class HomeView : UserControl
+{
+    public HomeView() => InitializeComponent();
+}
 
 // Скругляющий клип по фактическому размеру элемента; NaN снимает клип.
 public static class HomeClip

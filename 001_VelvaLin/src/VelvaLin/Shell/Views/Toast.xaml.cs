@@ -58,7 +58,7 @@ public partial class Toast : UserControl
 
     private void PlayAppear()
     {
-        ToastBox.BeginAnimation(UIElement.OpacityProperty, CreateAnimation(0, 1));
+        ToastBox.BeginAnimation(UIElement.OpacityProperty, CreateShowAnimation());
         ToastShift.BeginAnimation(TranslateTransform.YProperty, CreateAnimation(4, 0));
     }
 
@@ -67,6 +67,20 @@ public partial class Toast : UserControl
         var anim = new DoubleAnimationUsingKeyFrames();
         anim.KeyFrames.Add(new DiscreteDoubleKeyFrame(from, KeyTime.FromTimeSpan(TimeSpan.Zero)));
         anim.KeyFrames.Add(new SplineDoubleKeyFrame(to, KeyTime.FromTimeSpan(AppearDuration), CssEase));
+        anim.Freeze();
+        return anim;
+    }
+
+    // Появление, затем тост держится ShownFor и гаснет.
+    private static readonly TimeSpan ShownFor = TimeSpan.FromSeconds(4);
+
+    private static DoubleAnimationUsingKeyFrames CreateShowAnimation()
+    {
+        var anim = new DoubleAnimationUsingKeyFrames();
+        anim.KeyFrames.Add(new DiscreteDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.Zero)));
+        anim.KeyFrames.Add(new SplineDoubleKeyFrame(1, KeyTime.FromTimeSpan(AppearDuration), CssEase));
+        anim.KeyFrames.Add(new DiscreteDoubleKeyFrame(1, KeyTime.FromTimeSpan(ShownFor)));
+        anim.KeyFrames.Add(new SplineDoubleKeyFrame(0, KeyTime.FromTimeSpan(ShownFor + AppearDuration), CssEase));
         anim.Freeze();
         return anim;
     }

@@ -1,7 +1,9 @@
+using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using VelvaLin.Shell.ViewModels;
 
 namespace VelvaLin.Shell.Views;
 
@@ -18,7 +20,34 @@ public partial class TopBar : UserControl
         InitializeComponent();
         AttachDropdown(SignInPopup, SignInAnchor, SignInToggle, SignInCard);
         AttachDropdown(LangPopup, LangAnchor, LangToggle, LangCard);
+        DataContextChanged += OnDataContextChanged;
     }
+
+    ShellViewModel? _viewModel;
+
+    // PasswordBox не связывается с моделью: пароль передаётся из кода.
+    private void OnPasswordChanged(object sender, RoutedEventArgs e)
+    {
+        if (_viewModel is not null) _viewModel.Password = PasswordInput.Password;
+    }
+
+    private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
+    {
+        if (_viewModel is not null) _viewModel.PropertyChanged -= OnViewModelPropertyChanged;
+        _viewModel = e.NewValue as ShellViewModel;
+        if (_viewModel is not null) _viewModel.PropertyChanged += OnViewModelPropertyChanged;
+    }
+
+    // Модель очистила пароль (вход или выход) — очищаем и поле.
+    private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName != nameof(ShellViewModel.Password) || _viewModel is null) return;
+        if (!Dispatcher.CheckAccess()) { _ = Dispatcher.InvokeAsync(() => OnViewModelPropertyChanged(sender, e)); return; }
+        if (_viewModel.Password.Length == 0 && PasswordInput.Password.Length > 0) PasswordInput.Clear();
+    }
+
+    // Язык выбран — карточка закрывается.
+    private void OnLanguageClick(object sender, RoutedEventArgs e) => LangToggle.IsChecked = false;
 
     // Keeps each dropdown aligned to its anchor and carries keyboard focus into the card
     // and back to the toggle when it was opened from the keyboard.
