@@ -157,11 +157,9 @@ public static class AppServices
 
         if (configurationError is not null)
         {
-            services = new UpdaterServices
+            // with — чтобы не потерять MirrorRanking, RemoteFiles и прочее, собранное композицией.
+            services = services with
             {
-                Updater = services.Updater,
-                StateStore = services.StateStore,
-                Options = services.Options,
                 ConfigurationErrors = [configurationError, .. services.ConfigurationErrors],
             };
         }
@@ -221,5 +219,5 @@ public sealed class GameProcessDetector : IGameProcessDetector
         _launcher = launcher;
     }
 
-    public bool IsGameRunning(string? clientDirectory) => _launcher.IsClientRunning(clientDirectory);
+    public bool IsGameRunning(string clientDirectory) => _launcher.IsClientRunning(clientDirectory);
 }

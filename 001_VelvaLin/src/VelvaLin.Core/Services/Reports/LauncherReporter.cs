@@ -21,7 +21,7 @@ public sealed class LauncherReporter : ILauncherReporter
 
     private readonly ReportsOptions _options;
     private readonly Func<bool> _hasConsent;
-    private readonly Func<string> _installId;
+    private readonly Func<string?> _installId;
     private readonly Func<string?> _downloadId;
     private readonly HttpClient _http;
     private readonly byte[] _key;
@@ -31,7 +31,7 @@ public sealed class LauncherReporter : ILauncherReporter
     /// <summary>Размер пачки событий за один запрос.</summary>
     private const int BatchSize = 50;
 
-    public LauncherReporter(ReportsOptions options, Func<bool> hasConsent, Func<string> installId,
+    public LauncherReporter(ReportsOptions options, Func<bool> hasConsent, Func<string?> installId,
         string? queuePath = null, Func<string?>? downloadId = null)
     {
         _options = options;
@@ -79,7 +79,7 @@ public sealed class LauncherReporter : ILauncherReporter
             {
                 ReportId = Guid.NewGuid().ToString(),
                 Event = eventName,
-                InstallId = _installId(),
+                InstallId = _installId() ?? string.Empty,
                 LauncherVersion = LauncherVersion,
                 GameServer = gameServer,
                 DownloadId = _downloadId(),
@@ -93,9 +93,15 @@ public sealed class LauncherReporter : ILauncherReporter
             foreach (var endpoint in _options.Endpoints)
             {
                 var uri = new Uri(new Uri(endpoint.TrimEnd('/') + "/"), "api/launcher/report");
-                if (await TrySendAsync(uri, body))
+                var (status, _) = await PostSignedAsync(uri, body);
+                if (status is >= 200 and < 300)
                 {
                     Log.Information("Отчёт «{Event}» отправлен ({Host})", eventName, new Uri(endpoint).Host);
+                    return;
+                }
+                if (status is >= 400 and < 500 && status is not (408 or 429))
+                {
+                    Log.Warning("Отчёт «{Event}» отклонён ({Host}: {Status})", eventName, new Uri(endpoint).Host, status);
                     return;
                 }
             }
@@ -144,7 +150,7 @@ public sealed class LauncherReporter : ILauncherReporter
                 if (batch.Count == 0) return;
                 var body = new LauncherEventBatch
                 {
-                    InstallId = _installId(),
+                    InstallId = _installId() ?? string.Empty,
                     LauncherVersion = LauncherVersion,
                     Events = batch,
                 }.ToJsonBytes();

@@ -75,7 +75,7 @@ public sealed class VcRedistInstaller
             catch (Exception ex) when (!ct.IsCancellationRequested)
             {
                 Log.Warning(ex, "Visual C++: не удалось скачать {Url}", url);
-                return new VcRedistResult(VcRedistOutcome.RanFailed, "download", null, null, 0, false);
+                return new VcRedistResult(VcRedistOutcome.Failed, "download", null, null, 0, false);
             }
 
             using var installer = new FileStream(
@@ -87,7 +87,7 @@ public sealed class VcRedistInstaller
             if (!VcRedist.IsTrustedInstaller(path))
             {
                 Log.Warning("Visual C++: у скачанного {Path} нет подлинной подписи Microsoft — не запускаю", path);
-                return new VcRedistResult(VcRedistOutcome.RanFailed, "signature", null, null, bytes, false);
+                return new VcRedistResult(VcRedistOutcome.Failed, "signature", null, null, bytes, false);
             }
 
             var repair = IsRegistered();
@@ -111,16 +111,16 @@ public sealed class VcRedistInstaller
             {
                 // Отказ в UAC — обычный исход, а не сбой установщика.
                 Log.Information("Visual C++: игрок отказался от запроса прав администратора");
-                return new VcRedistResult(VcRedistOutcome.Declined, "consent", null, version, bytes, repair);
+                return new VcRedistResult(VcRedistOutcome.Cancelled, "consent", null, version, bytes, repair);
             }
             catch (System.ComponentModel.Win32Exception ex)
             {
                 Log.Warning(ex, "Visual C++: установщик не запустился");
-                return new VcRedistResult(VcRedistOutcome.RanFailed, "start", ex.NativeErrorCode, version, bytes, repair);
+                return new VcRedistResult(VcRedistOutcome.Failed, "start", ex.NativeErrorCode, version, bytes, repair);
             }
 
             if (process is null)
-                return new VcRedistResult(VcRedistOutcome.RanFailed, "start", null, version, bytes, repair);
+                return new VcRedistResult(VcRedistOutcome.Failed, "start", null, version, bytes, repair);
 
             // ── 4. Ожидание ──
             using (process)
@@ -151,7 +151,7 @@ public sealed class VcRedistInstaller
             using var key = view.OpenSubKey(@"SOFTWARE\Microsoft\VisualStudio\14.0\VC\Runtimes\X86");
             return key?.GetValue("Installed") is int v and 1;
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException or PlatformNotSupportedException)
         {
             return false;
         }
