@@ -149,7 +149,7 @@ public static class UpdaterOptionsLoader
             RespectNullableAnnotations = true,
             Converters = { new JsonStringEnumConverter() }
         };
-        options.MakeReadOnly();
+        options.MakeReadOnly(populateMissingResolver: true);
         return options;
     }
 }
