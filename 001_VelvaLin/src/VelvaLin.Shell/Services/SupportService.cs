@@ -74,7 +74,7 @@ public sealed class SupportService
         {
             // Целимся в /api/ping, а не в корень.
             if (Uri.TryCreate(endpoint.TrimEnd('/') + "/api/ping", UriKind.Absolute, out var uri))
-                targets.Add(new Diag.DiagnosticTarget("Argus " + uri.Host, Diag.TargetKind.Telemetry,
+                targets.Add(new Diag.DiagnosticTarget("Argus " + uri.Host, Diag.TargetKind.Argus,
                     uri, 4096));
         }
 
@@ -111,7 +111,7 @@ public sealed class SupportService
 
     public static string PlayerHint(Diag.DiagnosticResult? result) =>
         result is null ? Loc.Instance.Get("sup_hint_unknown")
-            : result.Verdict == Diag.ConnectionVerdict.ClockSkew
+            : result.Verdict == Diag.ConnectionVerdict.ClockWrong
                 ? Loc.Instance.Format("sup_hint_clock",
                     ("m", Math.Abs(result.ClockSkewSeconds.GetValueOrDefault() / 60).ToString()))
             : Loc.Instance.Get("sup_hint_" + Key(result.Verdict));
