@@ -38,7 +38,7 @@ public sealed class ConnectionDiagnostics
     internal static readonly TimeSpan StallTimeout = TimeSpan.FromSeconds(3);
 
     /// <summary>A body still flowing after this long is cut off: slow, but not stalled.</summary>
-    internal static readonly TimeSpan TransferLimit = TimeSpan.FromSeconds(15);
+    internal static readonly TimeSpan TransferLimit = TimeSpan.FromSeconds(10);
 
     /// <summary>A skew of the machine clock beyond this makes the verdict <see cref="ConnectionVerdict.ClockWrong"/>.</summary>
     internal const int ClockSkewLimitSeconds = 300;
