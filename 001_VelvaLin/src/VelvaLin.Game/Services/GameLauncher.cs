@@ -113,7 +113,8 @@ public sealed class GameLauncher : IGameLauncher
         {
             using (process)
             {
-                if (found) continue;
+                // Сам лаунчер может лежать в папке клиента — он не игра.
+                if (found || process.Id == Environment.ProcessId) continue;
                 var image = ImagePath(process);
                 found = image is not null && image.StartsWith(root, comparison);
             }
