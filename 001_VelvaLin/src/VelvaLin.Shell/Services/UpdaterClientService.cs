@@ -712,7 +712,15 @@ public sealed class UpdaterClientService : IClientService
 
     private async Task RefreshPatchAsync(string? cacheKey)
     {
-        LatestPatch = await FetchPatchAsync(cacheKey) ?? LatestPatch;
+        var patch = await FetchPatchAsync(cacheKey);
+        if (patch is null || patch == LatestPatch || _shutDown)
+        {
+            return;
+        }
+
+        // Описание патча — тоже часть состояния: подписчики перечитывают LatestPatch по снимку.
+        LatestPatch = patch;
+        Publish(_snapshot);
     }
 
     private async Task<PatchInfo?> FetchPatchAsync(string? cacheKey)
