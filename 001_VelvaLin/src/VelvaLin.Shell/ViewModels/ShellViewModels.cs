@@ -1199,9 +1199,8 @@ public sealed class ShellViewModel : ObservableObject
             ("s", Math.Max(1, rate.RetryAfterSeconds).ToString())),
         TokenExpiredException => Loc.Instance.Get("auth_err_expired"),
         AuthException { Code: "invalid_totp" } => Loc.Instance.Get("auth_err_totp"),
-        AuthException => Loc.Instance.Get("auth_err_failed"),
-        ApiException or HttpRequestException or TaskCanceledException or TimeoutException =>
-            Loc.Instance.Get("auth_err_network"),
+        AuthException or ApiException => Loc.Instance.Get("auth_err_failed"),
+        HttpRequestException or TaskCanceledException or TimeoutException => Loc.Instance.Get("auth_err_network"),
         _ => Loc.Instance.Get("auth_err_unexpected"),
     };
 
