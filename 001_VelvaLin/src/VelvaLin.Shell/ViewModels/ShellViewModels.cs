@@ -434,7 +434,7 @@ public sealed class ShellViewModel : ObservableObject
             // Игра закрыта: за время игры мог выйти патч.
             _ = _client.CheckForUpdateAsync();
         }
-        else if (previous.State == ClientState.Downloading && snapshot.State == ClientState.Ready
+        else if (previous.State is ClientState.Downloading or ClientState.Verifying && snapshot.State == ClientState.Ready
                  && snapshot.Kind == DownloadKind.Install)
         {
             _funnel.Mark("install_done");
