@@ -434,7 +434,7 @@ public sealed class ShellViewModel : ObservableObject
             // Игра закрыта: за время игры мог выйти патч.
             _ = _client.CheckForUpdateAsync();
         }
-        else if (previous.State == ClientState.Downloading && snapshot.State == ClientState.Ready
+        else if (previous.State is ClientState.Downloading or ClientState.Verifying && snapshot.State == ClientState.Ready
                  && snapshot.Kind == DownloadKind.Install)
         {
             _funnel.Mark("install_done");
@@ -1199,9 +1199,8 @@ public sealed class ShellViewModel : ObservableObject
             ("s", Math.Max(1, rate.RetryAfterSeconds).ToString())),
         TokenExpiredException => Loc.Instance.Get("auth_err_expired"),
         AuthException { Code: "invalid_totp" } => Loc.Instance.Get("auth_err_totp"),
-        AuthException => Loc.Instance.Get("auth_err_failed"),
-        ApiException or HttpRequestException or TaskCanceledException or TimeoutException =>
-            Loc.Instance.Get("auth_err_network"),
+        AuthException or ApiException => Loc.Instance.Get("auth_err_failed"),
+        HttpRequestException or TaskCanceledException or TimeoutException => Loc.Instance.Get("auth_err_network"),
         _ => Loc.Instance.Get("auth_err_unexpected"),
     };
 
