@@ -25,9 +25,9 @@ public sealed class Mirror
 
     private readonly Dictionary<string, string> _files = new(StringComparer.Ordinal);
     private readonly DateTimeOffset _builtAt = DateTimeOffset.UtcNow;
-    private byte[]? _manifest;
-    private EntityTagHeaderValue? _manifestTag;
-    private byte[]? _launcherVersion;
+    private readonly byte[]? _manifest;
+    private readonly EntityTagHeaderValue? _manifestTag;
+    private readonly byte[]? _launcherVersion;
 
     public string? PatchPath { get; }
     public string? LauncherExe { get; }
