@@ -144,21 +144,11 @@ public sealed class FragmentedRemoteFileClient : IRemoteFileClient
 
     /// <summary>Body that fetches the next chunk when the current one is read out, up to the file's total length.</summary>
     private sealed class ChunkStream(FragmentedRemoteFileClient owner, Uri uri, Chunk first, long start, int chunkBytes)
-        : Stream
+        : ReadOnlyStream
     {
         private byte[] _data = first.Data;
         private int _position;
         private long _dataStart = start;
-
-        public override bool CanRead => true;
-        public override bool CanSeek => false;
-        public override bool CanWrite => false;
-        public override long Length => throw new NotSupportedException();
-        public override long Position
-        {
-            get => throw new NotSupportedException();
-            set => throw new NotSupportedException();
-        }
 
         public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
         {
@@ -183,19 +173,5 @@ public sealed class FragmentedRemoteFileClient : IRemoteFileClient
             _position += count;
             return count;
         }
-
-        public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
-            => ReadAsync(buffer.AsMemory(offset, count), cancellationToken).AsTask();
-
-        public override int Read(byte[] buffer, int offset, int count)
-            => ReadAsync(buffer.AsMemory(offset, count)).AsTask().GetAwaiter().GetResult();
-
-        public override void Flush()
-        {
-        }
-
-        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-        public override void SetLength(long value) => throw new NotSupportedException();
-        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
     }
 }

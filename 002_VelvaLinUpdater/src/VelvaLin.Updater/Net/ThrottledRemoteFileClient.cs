@@ -27,18 +27,8 @@ public sealed class ThrottledRemoteFileClient : IRemoteFileClient
     }
 
     /// <summary>Read-only stream over the inner content; disposing it disposes that content.</summary>
-    private sealed class ThrottledStream(RemoteContent content, IBandwidthLimiter limiter) : Stream
+    private sealed class ThrottledStream(RemoteContent content, IBandwidthLimiter limiter) : ReadOnlyStream
     {
-        public override bool CanRead => true;
-        public override bool CanSeek => false;
-        public override bool CanWrite => false;
-        public override long Length => throw new NotSupportedException();
-        public override long Position
-        {
-            get => throw new NotSupportedException();
-            set => throw new NotSupportedException();
-        }
-
         public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default)
         {
             var read = await content.Stream.ReadAsync(buffer, cancellationToken).ConfigureAwait(false);
@@ -46,25 +36,11 @@ public sealed class ThrottledRemoteFileClient : IRemoteFileClient
             return read;
         }
 
-        public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
-            => ReadAsync(buffer.AsMemory(offset, count), cancellationToken).AsTask();
-
-        public override int Read(byte[] buffer, int offset, int count)
-            => ReadAsync(buffer.AsMemory(offset, count)).AsTask().GetAwaiter().GetResult();
-
         protected override void Dispose(bool disposing)
         {
             if (disposing)
                 content.DisposeAsync().AsTask().GetAwaiter().GetResult();
             base.Dispose(disposing);
         }
-
-        public override void Flush()
-        {
-        }
-
-        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
-        public override void SetLength(long value) => throw new NotSupportedException();
-        public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
     }
 }
