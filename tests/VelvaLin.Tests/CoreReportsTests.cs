@@ -84,6 +84,23 @@ public sealed class CoreReportsTests
     }
 
     [Theory]
+    [InlineData(200, "{\"code\":\"ZALLAREX-1\"}", "ZALLAREX-1", true)] // accepted with the player's code
+    [InlineData(200, "{}", null, true)]                                 // accepted, no code given
+    [InlineData(403, "{}", null, true)]                                 // refused for good: not kept for later
+    [InlineData(503, "{}", null, false)]                                // nobody takes it: it waits in the outbox
+    public async Task SendSupport_ReturnsTheCode_OrWhetherItWasDelivered(int status, string answer, string? code, bool delivered)
+    {
+        using var dir = new TempDir();
+        using var server = new LoopbackServer((_, _) => status, answer);
+
+        var result = await Reporter([server.BaseUrl], Path.Combine(dir.Path, "queue.jsonl"))
+            .SendSupportAsync(Encoding.UTF8.GetBytes("{\"schema\":1}"));
+
+        Assert.Equal(new SupportSendResult(code, delivered), result);
+        Assert.Equal("/api/launcher/support", Assert.Single(server.Received).Path);
+    }
+
+    [Theory]
     [InlineData(400, 503, 0, 1)] // permanent refusal: the batch is dropped, no second endpoint
     [InlineData(503, 200, 0, 2)] // the first endpoint is down: the second one takes it
     [InlineData(503, 429, 2, 2)] // nobody takes it: the events wait in the queue

@@ -145,10 +145,12 @@ internal sealed class LoopbackServer : IDisposable
 {
     private readonly HttpListener _listener = new();
     private readonly Func<string, byte[], int> _status;
+    private readonly byte[] _answer;
 
-    public LoopbackServer(Func<string, byte[], int> status)
+    public LoopbackServer(Func<string, byte[], int> status, string answer = "{}")
     {
         _status = status;
+        _answer = Encoding.UTF8.GetBytes(answer);
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
@@ -192,8 +194,7 @@ internal sealed class LoopbackServer : IDisposable
             var status = _status(path, buffer.ToArray());
             lock (Received) Received.Add((path, buffer.ToArray(), headers));
             context.Response.StatusCode = status;
-            var answer = Encoding.UTF8.GetBytes("{}");
-            await context.Response.OutputStream.WriteAsync(answer);
+            await context.Response.OutputStream.WriteAsync(_answer);
             context.Response.Close();
         }
     }

@@ -43,6 +43,7 @@ internal sealed class UpdaterMirror : HttpMessageHandler
             return Task.FromResult(new HttpResponseMessage(HttpStatusCode.NotFound));
 
         var response = new HttpResponseMessage(HttpStatusCode.OK);
+        response.Headers.ETag = new EntityTagHeaderValue($"\"{Crc(data)}\"");
         long from = 0, to = data.Length - 1;
         if (range?.Ranges.FirstOrDefault() is { } r)
         {

@@ -247,13 +247,14 @@ public sealed class UpdaterTests : IDisposable
 
         Assert.Equal(UpdateOutcome.Failed, result.Outcome);
         Assert.IsType<GameRunningException>(result.Error);
-        Assert.Empty(_mirror.Requests.Where(r => r.Url == A + "a.bin"));
+        Assert.DoesNotContain(_mirror.Requests, r => r.Url == A + "a.bin");
     }
 
     [Fact]
     public async Task Patch_notes_and_manifest_stamp_come_from_the_first_mirror()
     {
         _mirror.Serve(A + "patch.json", "{\"version\":3,\"date\":\"2026-12-01T00:00:00Z\",\"notes\":\" Fixes \"}");
+        _mirror.Serve(A + "manifest.json", "{}");
         var services = _mirror.Compose(TwoMirrors, AppData);
         using var http = new HttpClient(_mirror, disposeHandler: false);
 
@@ -261,7 +262,7 @@ public sealed class UpdaterTests : IDisposable
         var stamp = await ManifestStamp.FetchAsync(http, services.Options, services.GetOrderedMirrors(), default);
 
         Assert.Equal(new PatchInfo(3, DateTimeOffset.Parse("2026-12-01T00:00:00Z"), "Fixes"), patch);
-        Assert.Null(stamp);
+        Assert.Equal($"a|-|2|\"{UpdaterMirror.Crc("{}"u8.ToArray())}\"", stamp);
         Assert.Contains(_mirror.Requests, r => r.Url == A + "patch.json");
     }
 

@@ -14,11 +14,8 @@ public sealed class DownloadFailedException : UpdaterException
                 : $"Не удалось скачать «{fileName}»: {attempts[^1].Message}",
             attempts.Count == 0 ? null : attempts[^1])
     {
-        FileName = fileName;
         Attempts = attempts;
     }
-
-    public string FileName { get; }
 
     public IReadOnlyList<Exception> Attempts { get; }
 }

@@ -6,8 +6,5 @@ public sealed class UnsafePathException : ManifestFormatException
     public UnsafePathException(string path, string reason)
         : base($"Недопустимый путь «{path}»: {reason}.")
     {
-        Path = path;
     }
-
-    public string Path { get; }
 }

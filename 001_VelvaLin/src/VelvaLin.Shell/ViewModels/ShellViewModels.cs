@@ -474,7 +474,8 @@ public sealed class ShellViewModel : ObservableObject
             return;
         }
 
-        if (state is ClientState.NotInstalled or ClientState.Update && _consentVersion < 1)
+        if (state is ClientState.NotInstalled or ClientState.Update or ClientState.Error or ClientState.Paused
+            && _consentVersion < 1)
         {
             IsConsentOpen = true;
             return;

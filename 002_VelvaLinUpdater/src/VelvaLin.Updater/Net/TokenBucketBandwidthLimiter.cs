@@ -32,6 +32,10 @@ public sealed class TokenBucketBandwidthLimiter : IBandwidthLimiter
         {
             lock (_lock)
             {
+                // The same cap set again (the launcher re-applies it on every progress report) keeps the bucket as is.
+                if (_bytesPerSecond == (value is > 0 ? value : null))
+                    return;
+
                 _bytesPerSecond = value is > 0 ? value : null;
                 _tokens = _bytesPerSecond ?? 0;
                 _refilledAt = _time.GetTimestamp();

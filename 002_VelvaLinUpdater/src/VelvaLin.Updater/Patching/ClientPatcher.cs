@@ -14,7 +14,7 @@ namespace VelvaLin.Updater.Patching;
 /// </summary>
 /// <remarks>
 /// <para>
-/// Файлы обрабатываются пулом из <see cref="DownloadOptions.MaxParallelDownloads"/> задач. Каждый файл
+/// Файлы обрабатываются пулом из <see cref="UpdaterOptions.MaxParallelDownloads"/> задач. Каждый файл
 /// скачивается в собственный временный файл, проверяется и затем атомарно заменяет файл клиента —
 /// поэтому отказ одного файла не затрагивает остальные и не портит клиент.
 /// </para>

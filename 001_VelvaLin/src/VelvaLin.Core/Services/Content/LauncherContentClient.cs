@@ -82,7 +82,7 @@ public sealed class LauncherContentClient
     }
 
     /// <summary>Сохранённый контент последнего удачного ответа; <see langword="null"/>, если его нет или он испорчен.</summary>
-    public LauncherContent? LoadCached()
+    private LauncherContent? LoadCached()
     {
         try
         {

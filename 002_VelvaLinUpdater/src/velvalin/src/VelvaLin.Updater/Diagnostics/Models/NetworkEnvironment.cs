@@ -15,7 +15,7 @@ public sealed record NetworkEnvironment
     public string? Proxy { get; init; }
 }
 
-/// <summary>Tüm döküm. <see cref="Checks"/> sırayla, <see cref="ReportFormatter"/> bunu basar.</summary>
+/// <summary>Tüm döküm. <see cref="Checks"/> sırayla, <see cref="SupportReport"/> bunu basar.</summary>
 public sealed record DiagnosticResult
 {
     public required DateTimeOffset StartedUtc { get; init; }
