@@ -28,8 +28,6 @@ public sealed class CoreGameTests
         });
         var launcher = new GameLauncher(backend.Client(), config);
         var detector = new GameProcessDetector(launcher);
-        var afterLaunch = new List<string>();
-        launcher.AfterLaunch += afterLaunch.Add;
         var args = Path.Combine(client, "system", "args.txt");
 
         try
@@ -50,7 +48,6 @@ public sealed class CoreGameTests
             await launcher.LaunchClientAsync(applyAfterLaunchBehavior: false);
             Assert.True(await EventuallyAsync(() => File.Exists(args) && launcher.IsClientRunning(client)));
             Assert.Empty(File.ReadAllText(args).Trim());
-            Assert.Equal(["minimize"], afterLaunch); // only the launch that asked for it
         }
         finally
         {

@@ -37,13 +37,6 @@ public sealed class GameLauncher : IGameLauncher
         _hwid = hwid ?? new HwidService();
     }
 
-    /// <summary>
-    /// Клиент запущен с <c>applyAfterLaunchBehavior = true</c>: окну пора применить
-    /// <see cref="Settings.AfterLaunchBehavior"/> ("keep", "close" или "minimize").
-    /// В ядре нет окон — это делает подписчик (оболочка).
-    /// </summary>
-    public event Action<string>? AfterLaunch;
-
     public async Task LaunchAsync(string gameAccount, CancellationToken ct = default)
     {
         var exe = ClientExePath(_config.Settings.GameClientPath);
@@ -71,15 +64,17 @@ public sealed class GameLauncher : IGameLauncher
         ]);
         Log.Information("Клиент запущен с аккаунтом {Account} (сервер входа {Host}:{Port})",
             gameAccount, token.LoginServerHost, token.Port);
-        RaiseAfterLaunch();
     }
 
+    /// <remarks>
+    /// В ядре нет окон: поведение после запуска (<see cref="Settings.AfterLaunchBehavior"/>) применяет оболочка,
+    /// которая и вызывает запуск с <c>applyAfterLaunchBehavior: false</c>.
+    /// </remarks>
     public Task LaunchClientAsync(CancellationToken ct = default, bool applyAfterLaunchBehavior = true)
     {
         ct.ThrowIfCancellationRequested();
         Start(ClientExePath(_config.Settings.GameClientPath), []);
         Log.Information("Клиент запущен");
-        if (applyAfterLaunchBehavior) RaiseAfterLaunch();
         return Task.CompletedTask;
     }
 
@@ -144,8 +139,6 @@ public sealed class GameLauncher : IGameLauncher
         using var process = Process.Start(info)
             ?? throw new InvalidOperationException($"Клиент игры не запустился: {exe}");
     }
-
-    private void RaiseAfterLaunch() => AfterLaunch?.Invoke(_config.Settings.AfterLaunchBehavior);
 
     // Путь образа процесса; null — процесс недоступен (чужой, системный, уже завершился).
     private static string? ImagePath(Process process)

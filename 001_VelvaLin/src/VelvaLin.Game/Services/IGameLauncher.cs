@@ -35,12 +35,6 @@ public interface IGameLauncher
     /// </param>
     Task LaunchClientAsync(CancellationToken ct = default, bool applyAfterLaunchBehavior = true);
 
-    /// <summary>
-    /// Клиент запущен и пора применить поведение лаунчера после запуска
-    /// (аргумент — значение настройки: "keep", "close" или "minimize"). Окна — забота подписчика.
-    /// </summary>
-    event Action<string>? AfterLaunch;
-
     /// <summary>Возвращает <c>true</c>, если клиент игры запущен.</summary>
     bool IsClientRunning();
 
