@@ -35,6 +35,17 @@ public sealed class HwidPayload
 
     [JsonPropertyName("machine_guid")]
     public string MachineGuid { get; init; } = string.Empty;
+
+    /// <summary>Отпечаток в виде для запросов (вход, игровой токен).</summary>
+    public static HwidPayload From(VelvaLin.Core.Services.HwidService.HwidFingerprint hwid) => new()
+    {
+        Strict      = hwid.Strict,
+        Loose       = hwid.Loose,
+        Mac         = hwid.Mac,
+        GatewayMac  = hwid.GatewayMac,
+        WifiSsid    = hwid.WifiSsid,
+        MachineGuid = hwid.MachineGuid
+    };
 }
 
 /// <summary>Ответ POST /api/auth/login. step = "authenticated" или "totp_required".</summary>

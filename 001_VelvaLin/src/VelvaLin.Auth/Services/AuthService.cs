@@ -40,15 +40,7 @@ public sealed class AuthService : IAuthService
         {
             Login    = login,
             Password = password,
-            Hwid     = new HwidPayload
-            {
-                Strict       = hwid.Strict,
-                Loose        = hwid.Loose,
-                Mac          = hwid.Mac,
-                GatewayMac   = hwid.GatewayMac,
-                WifiSsid     = hwid.WifiSsid,
-                MachineGuid  = hwid.MachineGuid
-            }
+            Hwid     = HwidPayload.From(hwid)
         };
 
         var resp = await PostAuthAsync<LoginRequest>("/api/auth/login", req, ct);

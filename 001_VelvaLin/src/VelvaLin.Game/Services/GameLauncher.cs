@@ -44,15 +44,7 @@ public sealed class GameLauncher : IGameLauncher
         var token = await _api.PostAsync<LoginTokenRequest, LoginTokenResponse>(LoginTokenPath, new LoginTokenRequest
         {
             GameAccount = gameAccount,
-            Hwid = new HwidPayload
-            {
-                Strict = hwid.Strict,
-                Loose = hwid.Loose,
-                Mac = hwid.Mac,
-                GatewayMac = hwid.GatewayMac,
-                WifiSsid = hwid.WifiSsid,
-                MachineGuid = hwid.MachineGuid,
-            },
+            Hwid = HwidPayload.From(hwid),
         }, ct);
 
         Start(exe,

@@ -239,21 +239,8 @@ public sealed class UpdaterClientService : IClientService
     /// </summary>
     private async Task EvaluateAsync()
     {
-        if (_shutDown)
+        if (ReadyDirectory() is not { } dir)
         {
-            return;
-        }
-
-        var dir = ClientDirectory();
-        if (dir.Length == 0)
-        {
-            Publish(new ClientSnapshot { State = ClientState.NotInstalled, Kind = DownloadKind.Install, IsReal = true });
-            return;
-        }
-
-        if (!_updater.IsConfigured)
-        {
-            PublishNotConfigured();
             return;
         }
 
@@ -386,21 +373,8 @@ public sealed class UpdaterClientService : IClientService
     /// </summary>
     private async Task DownloadAsync(VerifyMode mode)
     {
-        if (_shutDown)
+        if (ReadyDirectory() is not { } dir)
         {
-            return;
-        }
-
-        var dir = ClientDirectory();
-        if (dir.Length == 0)
-        {
-            Publish(new ClientSnapshot { State = ClientState.NotInstalled, Kind = DownloadKind.Install, IsReal = true });
-            return;
-        }
-
-        if (!_updater.IsConfigured)
-        {
-            PublishNotConfigured();
             return;
         }
 
@@ -580,6 +554,33 @@ public sealed class UpdaterClientService : IClientService
         DownloadFailedException or IntegrityException or IOException => ClientErrorKind.Download,
         _ => ClientErrorKind.Unexpected,
     };
+
+    /// <summary>
+    /// Папка клиента, если с ней можно работать; иначе публикует, почему нельзя (папка не задана,
+    /// апдейтер не настроен), и возвращает <see langword="null"/>.
+    /// </summary>
+    private string? ReadyDirectory()
+    {
+        if (_shutDown)
+        {
+            return null;
+        }
+
+        var dir = ClientDirectory();
+        if (dir.Length == 0)
+        {
+            Publish(new ClientSnapshot { State = ClientState.NotInstalled, Kind = DownloadKind.Install, IsReal = true });
+            return null;
+        }
+
+        if (!_updater.IsConfigured)
+        {
+            PublishNotConfigured();
+            return null;
+        }
+
+        return dir;
+    }
 
     private void PublishNotConfigured()
     {
