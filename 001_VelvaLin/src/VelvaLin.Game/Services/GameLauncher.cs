@@ -6,6 +6,7 @@ using VelvaLin.Core.Services.ApiClient;
 using VelvaLin.Core.Services.ConfigStore;
 using VelvaLin.Core.Services.HwidService;
 using VelvaLin.Game.Models;
+using VelvaLin.Updater.Install;
 using Serilog;
 
 namespace VelvaLin.Game.Services;
@@ -18,11 +19,8 @@ namespace VelvaLin.Game.Services;
 /// </summary>
 public sealed class GameLauncher : IGameLauncher
 {
-    /// <summary>Папка клиента с исполняемым файлом.</summary>
-    public const string SystemFolder = "system";
-
-    /// <summary>Исполняемый файл клиента.</summary>
-    public const string ClientExe = "l2.exe";
+    /// <summary>Исполняемый файл клиента (в папке <see cref="ClientFolder.SystemFolderName"/>).</summary>
+    private const string ClientExe = "l2.exe";
 
     private const string LoginTokenPath = "/api/game/login-token";
 
@@ -113,7 +111,7 @@ public sealed class GameLauncher : IGameLauncher
     {
         if (string.IsNullOrWhiteSpace(clientDirectory))
             throw new InvalidOperationException("Папка клиента игры не выбрана.");
-        var exe = Path.Combine(clientDirectory, SystemFolder, ClientExe);
+        var exe = Path.Combine(clientDirectory, ClientFolder.SystemFolderName, ClientExe);
         if (!File.Exists(exe))
             throw new FileNotFoundException($"Клиент игры не найден: {exe}", exe);
         return exe;

@@ -7,6 +7,7 @@ using VelvaLin.Shell.Models;
 using VelvaLin.Updater.Composition;
 using VelvaLin.Updater.Exceptions;
 using VelvaLin.Updater.Manifest;
+using VelvaLin.Updater.Internal;
 using VelvaLin.Updater.Models;
 using Serilog;
 
@@ -113,6 +114,14 @@ public sealed class UpdaterClientService : IClientService
 
     public async Task<bool> CheckForUpdateAsync()
     {
+        // Отметка манифеста (HEAD) не изменилась с прошлой проверки — нового релиза нет, файлы не перебираем.
+        if (_manifestStamp is not null
+            && await ManifestStamp.FetchAsync(_http, _updater.Options, _updater.GetOrderedMirrors(), CancellationToken.None)
+                == _manifestStamp)
+        {
+            return false;
+        }
+
         if (_shutDown || _snapshot.State is not (ClientState.Ready or ClientState.Update))
         {
             return false;
@@ -124,16 +133,20 @@ public sealed class UpdaterClientService : IClientService
             return false;
         }
 
-        // Фоновая проверка не отменяет и не заменяет работу игрока: если за время проверки
-        // началась другая работа, её результат отбрасывается.
-        var generation = _generation;
+        // Фоновая проверка уступает работе игрока: начатая им работа отменяет проверку
+        // (апдейтер выполняет проходы по одному), а результат устаревшей проверки отбрасывается.
+        var (cts, generation) = NewWork();
         UpdateResult result;
         try
         {
             result = await _updater.Updater.UpdateAsync(
                 new UpdateRequest { ClientDirectory = dir, Mode = VerifyMode.Quick, DownloadMismatches = false },
                 null,
-                CancellationToken.None);
+                cts.Token);
+        }
+        catch (OperationCanceledException)
+        {
+            return false;
         }
         catch (Exception ex)
         {
@@ -669,7 +682,8 @@ public sealed class UpdaterClientService : IClientService
                     return;
                 }
 
-                missed = _launcher.IsClientRunning(dir) ? 0 : missed + 1;
+                // Обход процессов — не на потоке интерфейса.
+                missed = await Task.Run(() => _launcher.IsClientRunning(dir), ct) ? 0 : missed + 1;
                 if (missed >= ExitConfirmTicks)
                 {
                     Log.Information("Клиент: игра закрыта после {Session}", _snapshot.Session);
@@ -777,10 +791,9 @@ public sealed class UpdaterClientService : IClientService
     {
         try
         {
-            return string.Equals(
+            return ClientPaths.PathComparer.Equals(
                 Path.TrimEndingDirectorySeparator(Path.GetFullPath(a)),
-                Path.TrimEndingDirectorySeparator(Path.GetFullPath(b)),
-                StringComparison.OrdinalIgnoreCase);
+                Path.TrimEndingDirectorySeparator(Path.GetFullPath(b)));
         }
         catch (Exception)
         {

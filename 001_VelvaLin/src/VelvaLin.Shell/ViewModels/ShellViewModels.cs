@@ -189,6 +189,12 @@ public sealed class ShellViewModel : ObservableObject
         }
         else if (content is { IsConfigured: true })
         {
+            // Заставка не дождалась сервера: сначала сохранённая копия, свежий контент догружается в фоне.
+            if (content.LoadCached() is { } cached)
+            {
+                ApplyContent(cached);
+            }
+
             _ = FetchContentAsync(content);
         }
 
@@ -198,7 +204,6 @@ public sealed class ShellViewModel : ObservableObject
         if (!isDemo)
         {
             _ = RestoreSignInAsync();
-            _ = CheckLauncherUpdateAsync();
             _backgroundTimer = new DispatcherTimer { Interval = BackgroundCheckInterval };
             _backgroundTimer.Tick += (_, _) => _ = BackgroundCheckAsync();
             _backgroundTimer.Start();
@@ -372,8 +377,6 @@ public sealed class ShellViewModel : ObservableObject
 
     // -------------------- язык --------------------
 
-    public string Language => Loc.Instance.Language;
-
     public string LanguageLabel => Loc.Instance.Get(Loc.Instance.IsRussian ? "lang_ru" : "lang_en");
 
     public IRelayCommand<string> SetLanguageCommand { get; }
@@ -386,15 +389,23 @@ public sealed class ShellViewModel : ObservableObject
             return;
         }
 
-        Settings.Apply(Settings.GamePath, lang, Settings.GameLanguage, Settings.SpeedLimitEnabled,
-            Settings.SpeedLimitMBps, Settings.AfterLaunch);
+        // Apply сбрасывает черновик; несохранённые правки открытой панели настроек переживают смену языка.
+        var s = Settings;
+        var draft = (s.DraftGamePath, s.DraftGameLanguage, s.DraftSpeedLimitEnabled, s.DraftSpeedLimitMBps,
+            s.DraftAfterLaunch, s.DraftDesktopShortcut, s.DraftStartMenuShortcut, s.DraftAutostart);
+        s.Apply(s.GamePath, lang, s.GameLanguage, s.SpeedLimitEnabled, s.SpeedLimitMBps, s.AfterLaunch);
+        if (IsSettingsOpen)
+        {
+            (s.DraftGamePath, s.DraftGameLanguage, s.DraftSpeedLimitEnabled, s.DraftSpeedLimitMBps,
+                s.DraftAfterLaunch, s.DraftDesktopShortcut, s.DraftStartMenuShortcut, s.DraftAutostart) = draft;
+        }
+
         Loc.Instance.Language = lang;
         SaveSettings();
     }
 
     private void OnLanguageChanged()
     {
-        OnPropertyChanged(nameof(Language));
         OnPropertyChanged(nameof(LanguageLabel));
         OnPropertyChanged(nameof(LatestPatchDate));
         if (_lastAuthError is not null)

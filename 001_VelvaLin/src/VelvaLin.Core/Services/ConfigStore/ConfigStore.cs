@@ -25,7 +25,7 @@ public sealed class ConfigStore
     }
 
     /// <summary>Путь к файлу настроек.</summary>
-    public string FilePath { get; }
+    private string FilePath { get; }
 
     /// <summary>Текущие настройки; изменения сохраняет <see cref="Save"/>.</summary>
     public Settings Settings { get; private set; } = new();

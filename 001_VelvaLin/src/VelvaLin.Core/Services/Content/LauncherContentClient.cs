@@ -1,5 +1,7 @@
+using System.Text;
 using System.Text.Json;
 using VelvaLin.Core.Services.Reports;
+using VelvaLin.Updater.Install;
 using VelvaLin.Updater.Options;
 using Serilog;
 
@@ -82,7 +84,7 @@ public sealed class LauncherContentClient
     }
 
     /// <summary>Сохранённый контент последнего удачного ответа; <see langword="null"/>, если его нет или он испорчен.</summary>
-    private LauncherContent? LoadCached()
+    public LauncherContent? LoadCached()
     {
         try
         {
@@ -101,10 +103,7 @@ public sealed class LauncherContentClient
     {
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(_cachePath)!);
-            var temp = _cachePath + ".tmp";
-            File.WriteAllText(temp, json);
-            File.Move(temp, _cachePath, overwrite: true);
+            new AtomicFileWriter().WriteAllBytes(_cachePath, Encoding.UTF8.GetBytes(json));
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

@@ -1,4 +1,5 @@
 using System.Text;
+using VelvaLin.Updater.Install;
 using VelvaLin.Updater.Reports;
 using Serilog;
 
@@ -56,9 +57,8 @@ public sealed class EventQueue
                 return;
             }
 
-            var temp = _path + ".tmp";
-            File.WriteAllLines(temp, rest.Select(e => e.ToJsonLine()), Utf8);
-            File.Move(temp, _path, overwrite: true);
+            new AtomicFileWriter().WriteAllBytes(_path,
+                Utf8.GetBytes(string.Concat(rest.Select(e => e.ToJsonLine() + "\n"))));
         }
     }
 

@@ -4,8 +4,9 @@ namespace VelvaLin.Updater.Reports;
 
 /// <summary>
 /// Launch report sent (signed) to <c>api/launcher/report</c>: who launched, from which download,
-/// and the hashed fingerprint of the machine. Raw hardware ids never appear here — only
-/// <see cref="FingerprintHash"/> values; <see cref="SystemInfo"/> holds vendor names only.
+/// and the hashed fingerprint of the machine. Raw hardware serials never appear here — only
+/// <see cref="FingerprintHash"/> values; <see cref="SystemInfo"/> holds vendor names and the CPUID
+/// signature the spoofer checks compare.
 /// </summary>
 /// <remarks>
 /// Inside this type the properties <see cref="System"/> and <see cref="Environment"/> hide the
