@@ -271,10 +271,17 @@ public sealed class ShellViewModel : ObservableObject
     public IRelayCommand BackCommand { get; }
 
     /// <summary>Адрес страницы «О проекте» (сайт из links.json).</summary>
-    public string? AboutUrl => _links.Get(ExternalLinks.Website);
+    public string? AboutUrl => Embeddable(_links.Get(ExternalLinks.Website));
 
     /// <summary>Адрес страницы «Новичкам» (вики из links.json).</summary>
-    public string? NewPlayersUrl => _links.Get(ExternalLinks.Wiki);
+    public string? NewPlayersUrl => Embeddable(_links.Get(ExternalLinks.Wiki));
+
+    /// <summary>
+    /// Встроенная страница открывает только https; иного адреса нет — и вместо пустой страницы
+    /// показывается текстовая, со ссылкой во внешний браузер.
+    /// </summary>
+    private static string? Embeddable(string? url) =>
+        url is not null && url.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? url : null;
 
     private void OpenTab(object? parameter)
     {
