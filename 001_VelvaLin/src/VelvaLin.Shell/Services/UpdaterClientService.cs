@@ -538,17 +538,8 @@ public sealed class UpdaterClientService : IClientService
     {
         var errorKind = MapError(result);
         Log.Warning(result.Error, "Клиент: обновление не удалось ({Kind}): {Message}", errorKind, result.ErrorMessage);
-        Publish(_snapshot with
-        {
-            State = ClientState.Error,
-            Kind = kind,
-            SpeedMBps = 0,
-            Eta = null,
-            ErrorKind = errorKind,
-            ErrorMessage = result.ErrorMessage,
-            RequiredBytes = result.Error is InsufficientDiskSpaceException disk ? disk.Required : _snapshot.RequiredBytes,
-            IsReal = true,
-        });
+        PublishError(errorKind, result.ErrorMessage, kind,
+            result.Error is InsufficientDiskSpaceException disk ? disk.Required : null);
     }
 
     /// <summary>
@@ -602,7 +593,7 @@ public sealed class UpdaterClientService : IClientService
         PublishError(ClientErrorKind.NotConfigured, message, _snapshot.Kind);
     }
 
-    private void PublishError(ClientErrorKind kind, string? message, DownloadKind downloadKind) =>
+    private void PublishError(ClientErrorKind kind, string? message, DownloadKind downloadKind, long? requiredBytes = null) =>
         Publish(_snapshot with
         {
             State = ClientState.Error,
@@ -611,6 +602,7 @@ public sealed class UpdaterClientService : IClientService
             Eta = null,
             ErrorKind = kind,
             ErrorMessage = message,
+            RequiredBytes = requiredBytes ?? _snapshot.RequiredBytes,
             IsReal = true,
         });
 
