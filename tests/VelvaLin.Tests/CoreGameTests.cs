@@ -22,6 +22,7 @@ public sealed class CoreGameTests
         var client = FakeClient(dir.Path);
         var config = new ConfigStore(Path.Combine(dir.Path, "settings.json"));
         config.Settings.GameClientPath = client;
+        config.Settings.GameLanguage = "ru";
         var backend = new FakeBackend().On("POST /api/game/login-token", HttpStatusCode.OK, new
         {
             game_login = "hero", game_pass = "one-time", login_server_host = "127.0.0.1", port = 2106,
@@ -36,7 +37,7 @@ public sealed class CoreGameTests
 
             await launcher.LaunchAsync("hero");
             Assert.True(await EventuallyAsync(() => File.Exists(args) && launcher.IsClientRunning()));
-            Assert.Equal(["account=hero", "password=one-time", "ip=127.0.0.1", "port=2106"], File.ReadAllLines(args));
+            Assert.Equal(["account=hero", "password=one-time", "ip=127.0.0.1", "port=2106", "lang=ru"], File.ReadAllLines(args));
             Assert.Contains("\"game_account\":\"hero\"", backend.Requests.Single().Body);
             Assert.Contains("\"strict\":", backend.Requests.Single().Body);
             Assert.True(detector.IsGameRunning(client));
@@ -47,7 +48,7 @@ public sealed class CoreGameTests
 
             await launcher.LaunchClientAsync(applyAfterLaunchBehavior: false);
             Assert.True(await EventuallyAsync(() => File.Exists(args) && launcher.IsClientRunning(client)));
-            Assert.Empty(File.ReadAllText(args).Trim());
+            Assert.Equal(["lang=ru"], File.ReadAllLines(args));
         }
         finally
         {

@@ -51,6 +51,9 @@ public sealed class UpdaterClientService : IClientService
     /// <summary>Отметка манифеста на момент последней проверки клиента (для проверки во время игры).</summary>
     private string? _manifestStamp;
 
+    /// <summary>Отметка релиза, о котором уже сказано во время игры: клиент по нему ещё не проверен.</summary>
+    private string? _announcedStamp;
+
     private bool _shutDown;
 
     public UpdaterClientService(UpdaterServices updater, IGameLauncher launcher, Func<string> gamePath,
@@ -213,13 +216,13 @@ public sealed class UpdaterClientService : IClientService
             return false;
         }
 
-        if (stamp == _manifestStamp)
+        if (stamp == _manifestStamp || stamp == _announcedStamp)
         {
             return false;
         }
 
         Log.Information("Клиент: во время игры вышел новый патч ({Stamp})", stamp);
-        _manifestStamp = stamp;
+        _announcedStamp = stamp;
         LatestPatch = await FetchPatchAsync(stamp) ?? LatestPatch;
         return true;
     }
@@ -544,10 +547,12 @@ public sealed class UpdaterClientService : IClientService
 
     /// <summary>
     /// Причина неудачи по тому, где прогон остановился: без манифеста — сеть;
-    /// манифест есть, а проверки нет — проверка; дальше — загрузка.
+    /// манифест есть, а проверки нет — проверка; дальше — загрузка. Сводная ошибка (патчер сдался
+    /// после череды недоступных файлов) — по первой ошибке внутри.
     /// </summary>
     internal static ClientErrorKind MapError(UpdateResult result) => result.Error switch
     {
+        AggregateException { InnerExceptions: [var inner, ..] } => MapError(result with { Error = inner }),
         UpdaterConfigurationException => ClientErrorKind.NotConfigured,
         InsufficientDiskSpaceException => ClientErrorKind.DiskSpace,
         GameRunningException => ClientErrorKind.GameRunning,
