@@ -15,7 +15,7 @@ namespace VelvaLin.Game.Services;
 /// Запуск клиента Lineage 2: <c>system/l2.exe</c> в папке <see cref="Settings.GameClientPath"/>,
 /// рабочая папка — <c>system</c>. С игровым аккаунтом сначала запрашивает у сервера одноразовые
 /// учётные данные (<c>POST /api/game/login-token</c>) и передаёт их клиенту в командной строке:
-/// <c>account=… password=… ip=… port=…</c>. Язык игры (<see cref="Settings.GameLanguage"/>) идёт
+/// <c>account=… password=… ip=… port=…</c>. Язык игры (<see cref="Settings.EffectiveGameLanguage"/>) идёт
 /// в той же форме: <c>lang=en</c> / <c>lang=ru</c>.
 /// </summary>
 public sealed class GameLauncher : IGameLauncher
@@ -52,7 +52,7 @@ public sealed class GameLauncher : IGameLauncher
             "password=" + token.GamePass,
             "ip=" + token.LoginServerHost,
             "port=" + token.Port,
-            GameLanguageArgument(),
+            "lang=" + _config.Settings.EffectiveGameLanguage(),
         ]);
         Log.Information("Клиент запущен с аккаунтом {Account} (сервер входа {Host}:{Port})",
             gameAccount, token.LoginServerHost, token.Port);
@@ -65,7 +65,7 @@ public sealed class GameLauncher : IGameLauncher
     public Task LaunchClientAsync(CancellationToken ct = default, bool applyAfterLaunchBehavior = true)
     {
         ct.ThrowIfCancellationRequested();
-        Start(ClientExePath(_config.Settings.GameClientPath), [GameLanguageArgument()]);
+        Start(ClientExePath(_config.Settings.GameClientPath), ["lang=" + _config.Settings.EffectiveGameLanguage()]);
         Log.Information("Клиент запущен");
         return Task.CompletedTask;
     }
@@ -108,10 +108,6 @@ public sealed class GameLauncher : IGameLauncher
         }
         return found;
     }
-
-    /// <summary>Язык игры; не выбран — язык лаунчера, как в настройках оболочки.</summary>
-    private string GameLanguageArgument() =>
-        "lang=" + ((_config.Settings.GameLanguage ?? _config.Settings.Language) == "ru" ? "ru" : "en");
 
     private static string ClientExePath(string? clientDirectory)
     {

@@ -14,7 +14,7 @@ public sealed class ConfigSettingsStore : ISettingsStore
         var s = _config.Settings;
         var gamePath = s.GameClientPath ?? string.Empty;
         var language = s.Language == "ru" ? "ru" : "en";
-        var gameLanguage = (s.GameLanguage ?? s.Language) == "ru" ? "ru" : "en";
+        var gameLanguage = s.EffectiveGameLanguage();
         var limitEnabled = s.SpeedLimitEnabled;
         var limit = Math.Clamp(s.SpeedLimitMBps <= 0 ? 20 : s.SpeedLimitMBps, 1, 100);
         var after = s.AfterLaunchBehavior switch

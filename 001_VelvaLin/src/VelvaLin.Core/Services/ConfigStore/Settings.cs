@@ -14,6 +14,9 @@ public sealed class Settings
     /// <summary>Язык клиента игры; <see langword="null"/> — как у интерфейса.</summary>
     public string? GameLanguage { get; set; }
 
+    /// <summary>Язык, с которым запускается клиент игры: выбранный, иначе язык интерфейса; "ru" или "en".</summary>
+    public string EffectiveGameLanguage() => (GameLanguage ?? Language) == "ru" ? "ru" : "en";
+
     /// <summary>Папка клиента игры; <see langword="null"/> — ещё не выбрана.</summary>
     public string? GameClientPath { get; set; }
 
