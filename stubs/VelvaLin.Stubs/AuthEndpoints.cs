@@ -5,11 +5,11 @@ using OtpNet;
 
 namespace VelvaLin.Stubs;
 
-public sealed record HwidBody(string? Strict, string? Loose, string? Mac, string? GatewayMac, string? WifiSsid, string? MachineGuid);
+public sealed record HwidBody(string? Strict);
 public sealed record LoginBody(string? Login, string? Password, HwidBody? Hwid);
 public sealed record TotpBody(string? ChallengeId, string? Code);
 public sealed record RefreshBody(string? RefreshToken);
-public sealed record LoginTokenBody(string? GameAccount, JsonElement? Hwid);
+public sealed record LoginTokenBody(string? GameAccount);
 
 public sealed record Profile(long Id, string Login);
 public sealed record LoginAnswer(string Step, string? AccessToken = null, string? RefreshToken = null,

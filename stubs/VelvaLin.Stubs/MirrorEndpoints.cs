@@ -65,7 +65,7 @@ public sealed class Mirror
         {
             var path = Path.GetRelativePath(root, full).Replace('\\', '/');
             var segments = path.Split('/');
-            if (path is ManifestName or PatchName || segments[0] == DownloadFolder ||
+            if (path is ManifestName or PatchName || segments[0].Equals(DownloadFolder, StringComparison.OrdinalIgnoreCase) ||
                 segments.Any(s => s.EndsWith(StageSuffix, StringComparison.OrdinalIgnoreCase)))
                 continue;
 

@@ -2,21 +2,20 @@
 // the launcher content feed and the ping probe.
 using System.Globalization;
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
+using VelvaLin.Updater.Diagnostics;
+using VelvaLin.Updater.Reports;
 
 namespace VelvaLin.Stubs;
 
 /// <summary>
-/// Checks the <c>X-Zallarex-*</c> signature the launcher puts on its reports
-/// (Base64 HMAC-SHA256 of <c>"v1\n{ts}\n{nonce}\n{hex sha256(body)}"</c>, keyed with the Base64
-/// <c>SigningKey</c> of api.json) and writes what arrived to the inbox folder.
+/// Checks the <c>X-Zallarex-*</c> signature the launcher puts on its reports (<see cref="ReportSignature"/>,
+/// keyed with the Base64 <c>SigningKey</c> of api.json) and writes what arrived to the inbox folder.
 /// </summary>
 public sealed class ReportInbox
 {
     private static readonly TimeSpan MaxClockSkew = TimeSpan.FromMinutes(5);
     private const int MaxBodyBytes = 8 * 1024 * 1024;
-    private const string CodeAlphabet = "23456789ABCDEFGHJKMNPQRSTUVWXYZ";
 
     private readonly StubOptions _options;
     private readonly ILogger<ReportInbox> _log;
@@ -39,7 +38,7 @@ public sealed class ReportInbox
         var stamp = File.GetLastWriteTimeUtc(path);
         lock (_gate)
         {
-            if (_key.Key is not null && _key.Stamp == stamp) return _key.Key;
+            if (_key.Stamp == stamp) return _key.Key;
             try
             {
                 using var doc = JsonDocument.Parse(File.ReadAllText(path),
@@ -97,7 +96,7 @@ public sealed class ReportInbox
         {
             lock (_gate)
             {
-                do code = NewCode(); while (!_issuedCodes.Add(code));
+                do code = SupportReportFile.NewCode(); while (!_issuedCodes.Add(code));
             }
         }
 
@@ -124,9 +123,9 @@ public sealed class ReportInbox
     // null = signature good; otherwise the reason it is refused.
     private string? CheckSignature(HttpRequest request, byte[] key, byte[] body)
     {
-        var tsText = request.Headers["X-Zallarex-Timestamp"].ToString();
-        var nonce = request.Headers["X-Zallarex-Nonce"].ToString();
-        var signature = request.Headers["X-Zallarex-Signature"].ToString();
+        var tsText = request.Headers[ReportSignature.TimestampHeader].ToString();
+        var nonce = request.Headers[ReportSignature.NonceHeader].ToString();
+        var signature = request.Headers[ReportSignature.SignatureHeader].ToString();
         if (tsText.Length == 0 || nonce.Length == 0 || signature.Length == 0) return "signature_headers_missing";
         if (!long.TryParse(tsText, NumberStyles.None, CultureInfo.InvariantCulture, out var ts)) return "bad_timestamp";
         if (nonce.Length > 128) return "bad_nonce";
@@ -134,9 +133,7 @@ public sealed class ReportInbox
         byte[] given;
         try { given = Convert.FromBase64String(signature); }
         catch (FormatException) { return "bad_signature"; }
-        var canonical = string.Create(CultureInfo.InvariantCulture,
-            $"v1\n{ts}\n{nonce}\n{Convert.ToHexStringLower(SHA256.HashData(body))}");
-        var expected = HMACSHA256.HashData(key, Encoding.UTF8.GetBytes(canonical));
+        var expected = Convert.FromBase64String(ReportSignature.Compute(key, ts, nonce, body));
         if (!CryptographicOperations.FixedTimeEquals(given, expected)) return "bad_signature";
 
         var now = DateTimeOffset.UtcNow;
@@ -148,14 +145,6 @@ public sealed class ReportInbox
             if (!_seenNonces.TryAdd(nonce, now)) return "replayed_nonce";
         }
         return null;
-    }
-
-    private static string NewCode()
-    {
-        Span<char> chars = stackalloc char[8];
-        for (var i = 0; i < chars.Length; i++)
-            chars[i] = CodeAlphabet[RandomNumberGenerator.GetInt32(CodeAlphabet.Length)];
-        return "ZALLAREX-" + new string(chars);
     }
 
     public static void Map(WebApplication app)
