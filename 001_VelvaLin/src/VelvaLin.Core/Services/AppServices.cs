@@ -76,7 +76,7 @@ public static class AppServices
         _tokenStorage = DpapiTokenStorage.Instance;
         _hwidService = new HwidService.HwidService();
         _authService = new AuthService(_apiClient, _tokenStorage, _hwidService);
-        _gameLauncher = new GameLauncher(_apiClient, ConfigStore.ConfigStore.Instance);
+        _gameLauncher = new GameLauncher(_apiClient, ConfigStore.ConfigStore.Instance, _hwidService);
 
         _updater = CreateUpdater(_gameLauncher);
 

@@ -70,8 +70,7 @@ public sealed class GameLauncher : IGameLauncher
         return Task.CompletedTask;
     }
 
-    public bool IsClientRunning() =>
-        !string.IsNullOrWhiteSpace(_config.Settings.GameClientPath) && IsClientRunning(_config.Settings.GameClientPath);
+    public bool IsClientRunning() => IsClientRunning(_config.Settings.GameClientPath ?? string.Empty);
 
     public bool IsClientRunning(string clientDirectory)
     {

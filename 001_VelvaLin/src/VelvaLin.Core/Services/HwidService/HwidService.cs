@@ -183,7 +183,7 @@ public sealed class HwidService : IHwidService
     private static string EscapeWql(string value) =>
         value.Replace("\\", "\\\\").Replace("'", "\\'");
 
-    private static string GetMachineGuid()
+    internal static string GetMachineGuid()
     {
         try
         {

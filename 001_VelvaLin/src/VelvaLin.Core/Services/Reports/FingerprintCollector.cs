@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using VelvaLin.Updater.Reports;
-using Microsoft.Win32;
 using Serilog;
 
 namespace VelvaLin.Core.Services.Reports;
@@ -28,7 +27,7 @@ public static class FingerprintCollector
             BiosSerial = FingerprintHash.Of(Wmi.First("Win32_BIOS", "SerialNumber")),
             SystemUuid = FingerprintHash.Of(Wmi.First("Win32_ComputerSystemProduct", "UUID")),
             CpuId = FingerprintHash.Of(Wmi.First("Win32_Processor", "ProcessorId")),
-            MachineGuid = FingerprintHash.Of(MachineGuid()),
+            MachineGuid = FingerprintHash.Of(HwidService.HwidService.GetMachineGuid()),
             SystemVolume = string.IsNullOrEmpty(systemDrive)
                 ? null
                 : FingerprintHash.Of(Wmi.All("Win32_LogicalDisk", "VolumeSerialNumber", $"DeviceID='{systemDrive}'").FirstOrDefault()),
@@ -64,20 +63,6 @@ public static class FingerprintCollector
         MachineName = FingerprintHash.Of(Safe(() => Environment.MachineName)),
         UserName = FingerprintHash.Of(Safe(() => Environment.UserName)),
     };
-
-    private static string? MachineGuid()
-    {
-        try
-        {
-            using var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
-            return key?.GetValue("MachineGuid")?.ToString();
-        }
-        catch (Exception ex)
-        {
-            Log.Debug("MachineGuid недоступен ({Error})", ex.Message);
-            return null;
-        }
-    }
 
     private static T? Safe<T>(Func<T?> read)
     {

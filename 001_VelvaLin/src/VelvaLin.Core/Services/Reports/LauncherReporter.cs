@@ -99,7 +99,7 @@ public sealed class LauncherReporter : ILauncherReporter
                     Log.Information("Отчёт «{Event}» отправлен ({Host})", eventName, new Uri(endpoint).Host);
                     return;
                 }
-                if (status is >= 400 and < 500 && status is not (408 or 429))
+                if (IsPermanentRefusal(status))
                 {
                     Log.Warning("Отчёт «{Event}» отклонён ({Host}: {Status})", eventName, new Uri(endpoint).Host, status);
                     return;
@@ -197,7 +197,7 @@ public sealed class LauncherReporter : ILauncherReporter
             }
             // 4xx (не 408/429) — постоянный отказ сервера (например, переполнение лимита):
             // запасные адреса дадут тот же ответ. Считаем отчёт обработанным.
-            if (status is >= 400 and < 500 && status is not (408 or 429))
+            if (IsPermanentRefusal(status))
                 return new SupportSendResult(null, true);
         }
         return new SupportSendResult(null, false);
@@ -208,8 +208,11 @@ public sealed class LauncherReporter : ILauncherReporter
         // 4xx (кроме 408/429) — постоянный отказ сервера: повторы и запасные
         // адреса бессмысленны, пробы тратятся впустую.
         var (status, _) = await PostSignedAsync(uri, body);
-        return status is >= 200 and < 300 || (status is >= 400 and < 500 && status is not (408 or 429));
+        return status is >= 200 and < 300 || IsPermanentRefusal(status);
     }
+
+    /// <summary>4xx, кроме 408/429: сервер отказал окончательно, повтор и запасные адреса не помогут.</summary>
+    private static bool IsPermanentRefusal(int? status) => status is >= 400 and < 500 and not (408 or 429);
 
     // POST с подписью и заголовками. Статус null = узел недоступен.
     private async Task<(int? Status, string? Body)> PostSignedAsync(Uri uri, byte[] body)
