@@ -115,7 +115,7 @@ public sealed class UpdaterTests : IDisposable
     {
         var data = Bytes(100, 5);
         _mirror.Serve(B + "manifest.json",
-            $"<UpdateInfo version=\"7\"><Files><File path=\"game/x.dat\" size=\"100\" crc32=\"{UpdaterMirror.Crc(data)}\" verifyHash=\"false\"/></Files></UpdateInfo>");
+            $"<UpdateInfo version=\"7\"><Files><File path=\"game/x.dat\" size=\"100\" crc32=\"\" hash=\"{UpdaterMirror.Crc(data)}\" verifyHash=\"false\"/></Files></UpdateInfo>");
 
         var result = await UpdateAsync(download: false);
 

@@ -7,6 +7,7 @@ using VelvaLin.Core.Services.ConfigStore;
 using VelvaLin.Core.Services.HwidService;
 using VelvaLin.Game.Models;
 using VelvaLin.Updater.Install;
+using VelvaLin.Updater.Internal;
 using Serilog;
 
 namespace VelvaLin.Game.Services;
@@ -85,7 +86,6 @@ public sealed class GameLauncher : IGameLauncher
             return false;
         }
 
-        var comparison = OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
         Process[] processes;
         try { processes = Process.GetProcesses(); }
         catch (Exception ex)
@@ -102,7 +102,7 @@ public sealed class GameLauncher : IGameLauncher
                 // Сам лаунчер может лежать в папке клиента — он не игра.
                 if (found || process.Id == Environment.ProcessId) continue;
                 var image = ImagePath(process);
-                found = image is not null && image.StartsWith(root, comparison);
+                found = image is not null && image.StartsWith(root, ClientPaths.PathComparison);
             }
         }
         return found;

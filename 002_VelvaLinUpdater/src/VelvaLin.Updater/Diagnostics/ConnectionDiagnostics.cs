@@ -307,28 +307,23 @@ public sealed class ConnectionDiagnostics
 
             // Status line and headers, within ResponseTimeout in all.
             var head = new MemoryStream();
-            int headEnd;
-            using (var headCts = CancellationTokenSource.CreateLinkedTokenSource(ct))
+            var (headEnd, headFailure) = await WithTimeout(async c =>
             {
-                headCts.CancelAfter(ResponseTimeout);
-                try
+                await stream.WriteAsync(request, c).ConfigureAwait(false);
+                int end;
+                while ((end = HeaderEnd(head)) < 0)
                 {
-                    await stream.WriteAsync(request, headCts.Token).ConfigureAwait(false);
-                    while ((headEnd = HeaderEnd(head)) < 0)
-                    {
-                        if (head.Length > MaxHeaderBytes)
-                            return Failed(check with { HttpMs = Ms(started) }, FailedStage.Http, "Слишком длинные заголовки ответа.", null);
-                        var read = await stream.ReadAsync(buffer, headCts.Token).ConfigureAwait(false);
-                        if (read == 0)
-                            return Failed(check with { HttpMs = Ms(started) }, FailedStage.Http, "Сервер закрыл соединение, не ответив.", null);
-                        head.Write(buffer, 0, read);
-                    }
+                    if (head.Length > MaxHeaderBytes)
+                        return (end, "Слишком длинные заголовки ответа.");
+                    var read = await stream.ReadAsync(buffer, c).ConfigureAwait(false);
+                    if (read == 0)
+                        return (end, "Сервер закрыл соединение, не ответив.");
+                    head.Write(buffer, 0, read);
                 }
-                catch (Exception ex) when (headCts.IsCancellationRequested && !ct.IsCancellationRequested)
-                {
-                    throw new TimeoutException($"Нет ответа дольше {ResponseTimeout.TotalSeconds:0} с.", ex);
-                }
-            }
+                return (end, (string?)null);
+            }, ResponseTimeout, ct).ConfigureAwait(false);
+            if (headFailure is not null)
+                return Failed(check with { HttpMs = Ms(started) }, FailedStage.Http, headFailure, null);
             var receivedAt = DateTimeOffset.UtcNow;
 
             var raw = head.ToArray();

@@ -14,7 +14,8 @@ namespace VelvaLin.Updater.Install;
 /// </summary>
 public sealed class PackageInstaller : IPackageInstaller
 {
-    private const string StageSuffix = ".zallarex-stage";
+    /// <summary>Reserved suffix of the unpacked file beside its target; a manifest may not use it.</summary>
+    internal const string StageSuffix = ".zallarex-stage";
 
     private readonly UpdaterOptions _options;
     private readonly IAtomicFileReplacer _replacer;
@@ -30,24 +31,23 @@ public sealed class PackageInstaller : IPackageInstaller
     public async Task<InstalledFile> InstallAsync(
         ManifestFile file, string packagePath, string clientDirectory, IFileHasher hasher, CancellationToken ct)
     {
-        var target = ClientPaths.ResolveUnderRoot(Path.GetFullPath(clientDirectory), file.LocalPath);
+        var target = ClientPaths.ResolveUnderRoot(clientDirectory, file.LocalPath);
         Directory.CreateDirectory(Path.GetDirectoryName(target)!);
 
-        string source;
+        var source = packagePath;
         string hash;
-        if (_options.PackageFormat == PackageFormat.Zip)
-        {
-            source = target + StageSuffix;
-            hash = await UnpackAsync(file, packagePath, source, hasher, ct).ConfigureAwait(false);
-        }
-        else
-        {
-            source = packagePath;
-            hash = await hasher.ComputeAsync(packagePath, null, ct).ConfigureAwait(false);
-        }
-
         try
         {
+            if (_options.PackageFormat == PackageFormat.Zip)
+            {
+                source = target + StageSuffix;
+                hash = await UnpackAsync(file, packagePath, source, hasher, ct).ConfigureAwait(false);
+            }
+            else
+            {
+                hash = await hasher.ComputeAsync(packagePath, null, ct).ConfigureAwait(false);
+            }
+
             var size = new FileInfo(source).Length;
             if (size != file.Size)
                 throw new IntegrityException(
@@ -63,9 +63,6 @@ public sealed class PackageInstaller : IPackageInstaller
             if (source != packagePath && File.Exists(source))
                 File.Delete(source);
         }
-
-        if (source != packagePath && File.Exists(packagePath))
-            File.Delete(packagePath);
 
         var installed = new FileInfo(target);
         return new InstalledFile(installed.FullName, installed.Length, installed.LastWriteTimeUtc, hash);
@@ -100,8 +97,6 @@ public sealed class PackageInstaller : IPackageInstaller
         }
         catch (InvalidDataException ex)
         {
-            if (File.Exists(stagePath))
-                File.Delete(stagePath);
             throw new IntegrityException($"Пакет файла «{file.LocalPath}» повреждён: {ex.Message}");
         }
     }

@@ -8,9 +8,12 @@ namespace VelvaLin.Updater.Internal;
 /// </summary>
 public static class ClientPaths
 {
-    /// <summary>Comparer for local paths: case-insensitive where the file system is (Windows).</summary>
-    public static StringComparer PathComparer { get; } =
-        OperatingSystem.IsWindows() ? StringComparer.OrdinalIgnoreCase : StringComparer.Ordinal;
+    /// <summary>Comparison of local paths: case-insensitive where the file system is (Windows).</summary>
+    public static StringComparison PathComparison { get; } =
+        OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+
+    /// <summary>Comparer for local paths, by <see cref="PathComparison"/>.</summary>
+    public static StringComparer PathComparer { get; } = StringComparer.FromComparison(PathComparison);
 
     /// <summary>
     /// Turns a manifest path into its canonical relative form ('/' separators, no empty or '.' segments),
@@ -53,8 +56,7 @@ public static class ClientPaths
         var full = Path.GetFullPath(Path.Combine(root, NormalizeRelativePath(localPath)));
 
         var prefix = root + Path.DirectorySeparatorChar;
-        var comparison = OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
-        if (!full.StartsWith(prefix, comparison))
+        if (!full.StartsWith(prefix, PathComparison))
             throw new UnsafePathException(localPath, "путь выходит за папку клиента");
 
         return full;

@@ -1,6 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 using VelvaLin.Updater.Abstractions;
 using VelvaLin.Updater.Exceptions;
+using VelvaLin.Updater.Install;
 using VelvaLin.Updater.Internal;
 using VelvaLin.Updater.Models;
 using VelvaLin.Updater.Options;
@@ -212,8 +213,8 @@ internal sealed class ManifestBuilder
         // would collide with — or be skipped as — a partial download.
         foreach (var segment in localPath.Split('/'))
         {
-            if (segment.EndsWith(".zallarex-stage", StringComparison.OrdinalIgnoreCase))
-                throw new UnsafePathException(raw.Path, "суффикс «.zallarex-stage» зарезервирован лаунчером");
+            if (segment.EndsWith(PackageInstaller.StageSuffix, StringComparison.OrdinalIgnoreCase))
+                throw new UnsafePathException(raw.Path, $"суффикс «{PackageInstaller.StageSuffix}» зарезервирован лаунчером");
         }
 
         var remotePath = BuildRemotePath(raw.RemotePath, normalized, description);

@@ -76,8 +76,9 @@ public sealed class UpdateInfoXmlManifestParser(IFileHasherProvider hashers, Upd
 
     private static RawManifestFile ReadFile(XElement element, int index)
     {
-        var crc32 = Attribute(element, "crc32");
-        var hash = Attribute(element, "hash");
+        // An empty attribute counts as absent, as an empty hash does in the JSON manifest.
+        var crc32 = Attribute(element, "crc32") is { Length: > 0 } crc ? crc : null;
+        var hash = Attribute(element, "hash") is { Length: > 0 } h ? h : null;
         var path = Attribute(element, "path")
             ?? throw new ManifestFormatException($"Некорректный манифест: у файла №{index + 1} не указан путь.");
 
@@ -117,7 +118,8 @@ public sealed class UpdateInfoXmlManifestParser(IFileHasherProvider hashers, Upd
             $"Некорректный манифест: у файла «{ManifestBuilder.Shorten(path)}» значение {key} «{ManifestBuilder.Shorten(text)}» должно быть true или false.");
     }
 
-    private static string Key(XName name) => name.LocalName.Replace("_", "").Replace("-", "").ToLowerInvariant();
+    /// <summary>Names are compared as the JSON manifest compares its keys.</summary>
+    private static string Key(XName name) => JsonManifestParser.CanonicalKey(name.LocalName);
 
     private static string? Attribute(XElement element, string key)
         => element.Attributes().FirstOrDefault(a => Key(a.Name) == key)?.Value.Trim();

@@ -13,15 +13,6 @@ internal static class UpdaterHttpClientFactory
     /// <summary>Client for manifests and whole-file downloads.</summary>
     public static HttpClient Create(
         UpdaterOptions options, IReadOnlyList<IRequestDecorator>? decorators, HttpMessageHandler? handler)
-        => Build(options, decorators, handler);
-
-    /// <summary>Client with its own connection pool, for the short ranged requests of fragmented mirrors.</summary>
-    public static HttpClient CreateFragmented(
-        UpdaterOptions options, IReadOnlyList<IRequestDecorator>? decorators, HttpMessageHandler? handler)
-        => Build(options, decorators, handler);
-
-    private static HttpClient Build(
-        UpdaterOptions options, IReadOnlyList<IRequestDecorator>? decorators, HttpMessageHandler? handler)
     {
         ArgumentNullException.ThrowIfNull(options);
 
@@ -46,4 +37,9 @@ internal static class UpdaterHttpClientFactory
             DefaultVersionPolicy = HttpVersionPolicy.RequestVersionOrHigher,
         };
     }
+
+    /// <summary>Client with its own connection pool, for the short ranged requests of fragmented mirrors.</summary>
+    public static HttpClient CreateFragmented(
+        UpdaterOptions options, IReadOnlyList<IRequestDecorator>? decorators, HttpMessageHandler? handler)
+        => Create(options, decorators, handler);
 }

@@ -206,7 +206,7 @@ public sealed class JsonManifestParser(IFileHasherProvider hashers, UpdaterOptio
     /// <summary>
     /// Ключи JSON без учёта регистра и без разделителей: «HashAlgorithm» → «hashalgorithm».
     /// </summary>
-    private static string CanonicalKey(string name) =>
+    internal static string CanonicalKey(string name) =>
         name.Replace("_", string.Empty, StringComparison.Ordinal)
             .Replace("-", string.Empty, StringComparison.Ordinal)
             .ToLowerInvariant();
