@@ -169,7 +169,7 @@ public sealed class LauncherWebPage : Grid
         }
     }
 
-    private static bool IsHttps(string uri)
+    internal static bool IsHttps(string uri)
         => Uri.TryCreate(uri, UriKind.Absolute, out var u) && u.Scheme == Uri.UriSchemeHttps;
 
     private bool SameAsTarget(string uri)

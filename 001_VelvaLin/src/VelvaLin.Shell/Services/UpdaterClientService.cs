@@ -118,9 +118,8 @@ public sealed class UpdaterClientService : IClientService
     public async Task<bool> CheckForUpdateAsync()
     {
         // Отметка манифеста (HEAD) не изменилась с прошлой проверки — нового релиза нет, файлы не перебираем.
-        if (_manifestStamp is not null
-            && await ManifestStamp.FetchAsync(_http, _updater.Options, _updater.GetOrderedMirrors(), CancellationToken.None)
-                == _manifestStamp)
+        var stamp = await ManifestStamp.FetchAsync(_http, _updater.Options, _updater.GetOrderedMirrors(), CancellationToken.None);
+        if (stamp is not null && stamp == _manifestStamp)
         {
             return false;
         }
@@ -180,7 +179,8 @@ public sealed class UpdaterClientService : IClientService
 
         if (result.Outcome == UpdateOutcome.UpToDate)
         {
-            _ = RefreshStampAsync();
+            // Отметка снята до проверки: релиз, вышедший во время неё, следующая проверка не пропустит.
+            _manifestStamp = stamp ?? _manifestStamp;
         }
 
         return false;
@@ -209,10 +209,10 @@ public sealed class UpdaterClientService : IClientService
             return false;
         }
 
-        if (_manifestStamp is null)
+        if (_manifestStamp is null && _announcedStamp is null)
         {
-            // Первая отметка: сравнивать пока не с чем.
-            _manifestStamp = stamp;
+            // Первая отметка: сравнивать пока не с чем. Клиент по ней не проверен — после игры проверка пройдёт.
+            _announcedStamp = stamp;
             return false;
         }
 
@@ -367,7 +367,7 @@ public sealed class UpdaterClientService : IClientService
         try
         {
             var record = _updater.StateStore.Load().InterruptedDownload;
-            if (record is null || !SameDirectory(record.ClientDirectory, dir))
+            if (record is null || !ClientPaths.SameDirectory(record.ClientDirectory, dir))
             {
                 return null;
             }
@@ -777,20 +777,6 @@ public sealed class UpdaterClientService : IClientService
         try
         {
             return !Directory.Exists(dir) || !Directory.EnumerateFileSystemEntries(dir).Any();
-        }
-        catch (Exception)
-        {
-            return false;
-        }
-    }
-
-    private static bool SameDirectory(string a, string b)
-    {
-        try
-        {
-            return ClientPaths.PathComparer.Equals(
-                Path.TrimEndingDirectorySeparator(Path.GetFullPath(a)),
-                Path.TrimEndingDirectorySeparator(Path.GetFullPath(b)));
         }
         catch (Exception)
         {

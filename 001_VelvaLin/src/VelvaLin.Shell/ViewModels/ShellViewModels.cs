@@ -281,7 +281,7 @@ public sealed class ShellViewModel : ObservableObject
     /// показывается текстовая, со ссылкой во внешний браузер.
     /// </summary>
     private static string? Embeddable(string? url) =>
-        url is not null && url.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ? url : null;
+        url is not null && Controls.LauncherWebPage.IsHttps(url) ? url : null;
 
     private void OpenTab(object? parameter)
     {
@@ -396,17 +396,8 @@ public sealed class ShellViewModel : ObservableObject
             return;
         }
 
-        // Apply сбрасывает черновик; несохранённые правки открытой панели настроек переживают смену языка.
-        var s = Settings;
-        var draft = (s.DraftGamePath, s.DraftGameLanguage, s.DraftSpeedLimitEnabled, s.DraftSpeedLimitMBps,
-            s.DraftAfterLaunch, s.DraftDesktopShortcut, s.DraftStartMenuShortcut, s.DraftAutostart);
-        s.Apply(s.GamePath, lang, s.GameLanguage, s.SpeedLimitEnabled, s.SpeedLimitMBps, s.AfterLaunch);
-        if (IsSettingsOpen)
-        {
-            (s.DraftGamePath, s.DraftGameLanguage, s.DraftSpeedLimitEnabled, s.DraftSpeedLimitMBps,
-                s.DraftAfterLaunch, s.DraftDesktopShortcut, s.DraftStartMenuShortcut, s.DraftAutostart) = draft;
-        }
-
+        // Несохранённые правки открытой панели настроек переживают смену языка.
+        Settings.ApplyLanguage(lang);
         Loc.Instance.Language = lang;
         SaveSettings();
     }

@@ -15,6 +15,26 @@ public static class ClientPaths
     /// <summary>Comparer for local paths, by <see cref="PathComparison"/>.</summary>
     public static StringComparer PathComparer { get; } = StringComparer.FromComparison(PathComparison);
 
+    /// <summary>Whether two paths name the same folder; an empty or invalid path names none.</summary>
+    public static bool SameDirectory(string a, string b)
+    {
+        if (string.IsNullOrWhiteSpace(a))
+        {
+            return false;
+        }
+
+        try
+        {
+            return PathComparer.Equals(
+                Path.TrimEndingDirectorySeparator(Path.GetFullPath(a)),
+                Path.TrimEndingDirectorySeparator(Path.GetFullPath(b)));
+        }
+        catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)
+        {
+            return false;
+        }
+    }
+
     /// <summary>
     /// Turns a manifest path into its canonical relative form ('/' separators, no empty or '.' segments),
     /// rejecting traversal, rooted, drive and device paths.

@@ -423,25 +423,6 @@ public sealed class GameUpdater : IGameUpdater
     private static bool IsSameDownload(InterruptedDownloadRecord? record, string clientDir, string version) =>
         BelongsTo(record, clientDir) && string.Equals(record!.ManifestVersion, version, StringComparison.Ordinal);
 
-    private static bool SameDirectory(string a, string b)
-    {
-        if (string.IsNullOrWhiteSpace(a))
-        {
-            return false;
-        }
-
-        try
-        {
-            return PathComparer.Equals(
-                Path.TrimEndingDirectorySeparator(Path.GetFullPath(a)),
-                Path.TrimEndingDirectorySeparator(b));
-        }
-        catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)
-        {
-            return false;
-        }
-    }
-
     private static void ReportCompleted(IProgress<UpdateProgress>? progress, VerificationReport report)
     {
         Report(progress, new UpdateProgress

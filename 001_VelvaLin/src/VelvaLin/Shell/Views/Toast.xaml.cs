@@ -58,32 +58,27 @@ public partial class Toast : UserControl
 
     private void PlayAppear()
     {
-        ToastBox.BeginAnimation(UIElement.OpacityProperty, CreateShowAnimation());
+        ToastBox.BeginAnimation(UIElement.OpacityProperty, CreateAnimation(0, 1, ShownFor));
         ToastShift.BeginAnimation(TranslateTransform.YProperty, CreateAnimation(4, 0));
     }
 
-    private static DoubleAnimationUsingKeyFrames CreateAnimation(double from, double to)
+    // Появление; с holdFor значение держится до этого времени и возвращается обратно (тост гаснет).
+    private static DoubleAnimationUsingKeyFrames CreateAnimation(double from, double to, TimeSpan? holdFor = null)
     {
         var anim = new DoubleAnimationUsingKeyFrames();
         anim.KeyFrames.Add(new DiscreteDoubleKeyFrame(from, KeyTime.FromTimeSpan(TimeSpan.Zero)));
         anim.KeyFrames.Add(new SplineDoubleKeyFrame(to, KeyTime.FromTimeSpan(AppearDuration), CssEase));
+        if (holdFor is { } hold)
+        {
+            anim.KeyFrames.Add(new DiscreteDoubleKeyFrame(to, KeyTime.FromTimeSpan(hold)));
+            anim.KeyFrames.Add(new SplineDoubleKeyFrame(from, KeyTime.FromTimeSpan(hold + AppearDuration), CssEase));
+        }
         anim.Freeze();
         return anim;
     }
 
-    // Появление, затем тост держится ShownFor и гаснет.
+    // Сколько тост держится, прежде чем погаснуть.
     private static readonly TimeSpan ShownFor = TimeSpan.FromSeconds(4);
-
-    private static DoubleAnimationUsingKeyFrames CreateShowAnimation()
-    {
-        var anim = new DoubleAnimationUsingKeyFrames();
-        anim.KeyFrames.Add(new DiscreteDoubleKeyFrame(0, KeyTime.FromTimeSpan(TimeSpan.Zero)));
-        anim.KeyFrames.Add(new SplineDoubleKeyFrame(1, KeyTime.FromTimeSpan(AppearDuration), CssEase));
-        anim.KeyFrames.Add(new DiscreteDoubleKeyFrame(1, KeyTime.FromTimeSpan(ShownFor)));
-        anim.KeyFrames.Add(new SplineDoubleKeyFrame(0, KeyTime.FromTimeSpan(ShownFor + AppearDuration), CssEase));
-        anim.Freeze();
-        return anim;
-    }
 
     private static KeySpline CreateEase()
     {

@@ -147,6 +147,16 @@ public sealed class SettingsViewModel : ObservableObject
 	}
 
 	/// <summary>
+	/// Commits the interface language alone; the rest of the draft keeps its unsaved edits.
+	/// </summary>
+	public void ApplyLanguage(string language)
+	{
+		this.language = language == "ru" ? "ru" : "en";
+		this.OnPropertyChanged(nameof(this.Language));
+		this.DraftLanguage = this.language;
+	}
+
+	/// <summary>
 	/// Commits shortcut/autostart settings and copies them into the draft.
 	/// </summary>
 	public void ApplyIntegration(bool desktopShortcut, bool startMenuShortcut, bool autostart)
