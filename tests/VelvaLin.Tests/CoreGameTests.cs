@@ -36,18 +36,18 @@ public sealed class CoreGameTests
             Assert.False(launcher.IsClientRunning());
 
             await launcher.LaunchAsync("hero");
-            Assert.True(await EventuallyAsync(() => File.Exists(args) && launcher.IsClientRunning()));
+            Assert.True(await TestSupport.EventuallyAsync(() => File.Exists(args) && launcher.IsClientRunning()));
             Assert.Equal(["account=hero", "password=one-time", "ip=127.0.0.1", "port=2106", "lang=ru"], File.ReadAllLines(args));
             Assert.Contains("\"game_account\":\"hero\"", backend.Requests.Single().Body);
             Assert.Contains("\"strict\":", backend.Requests.Single().Body);
             Assert.True(detector.IsGameRunning(client));
 
             KillUnder(client);
-            Assert.True(await EventuallyAsync(() => !launcher.IsClientRunning()));
+            Assert.True(await TestSupport.EventuallyAsync(() => !launcher.IsClientRunning()));
             File.Delete(args);
 
             await launcher.LaunchClientAsync(applyAfterLaunchBehavior: false);
-            Assert.True(await EventuallyAsync(() => File.Exists(args) && launcher.IsClientRunning(client)));
+            Assert.True(await TestSupport.EventuallyAsync(() => File.Exists(args) && launcher.IsClientRunning(client)));
             Assert.Equal(["lang=ru"], File.ReadAllLines(args));
         }
         finally
@@ -102,15 +102,5 @@ public sealed class CoreGameTests
                 catch (Exception) { }
             }
         }
-    }
-
-    private static async Task<bool> EventuallyAsync(Func<bool> condition)
-    {
-        for (var i = 0; i < 100; i++)
-        {
-            if (condition()) return true;
-            await Task.Delay(50);
-        }
-        return false;
     }
 }

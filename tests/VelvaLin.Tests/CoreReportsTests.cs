@@ -23,7 +23,7 @@ public sealed class CoreReportsTests
     public async Task Report_SendsTheSignedLaunchReport()
     {
         using var dir = new TempDir();
-        using var server = new LoopbackServer((_, _) => 200);
+        using var server = new LoopbackServer(_ => 200);
 
         Reporter([server.BaseUrl], Path.Combine(dir.Path, "queue.jsonl")).Report("game_start", "velvala");
 
@@ -45,7 +45,7 @@ public sealed class CoreReportsTests
     public async Task Track_QueuesDurably_AndFlushesInBatchesOf50()
     {
         using var dir = new TempDir();
-        using var server = new LoopbackServer((_, _) => 200);
+        using var server = new LoopbackServer(_ => 200);
         var queuePath = Path.Combine(dir.Path, "queue.jsonl");
         var queue = new EventQueue(queuePath);
         for (var i = 0; i < 120; i++) queue.Enqueue(LauncherEvent.Create("left_from_last_run"));
@@ -57,7 +57,7 @@ public sealed class CoreReportsTests
             Details = new Dictionary<string, object?> { ["from"] = "1.0.0", ["to"] = "1.1.0" },
         });
 
-        Assert.True(await server.WaitAsync(r => r.Count == 3) && await EmptyAsync(queue));
+        Assert.True(await server.WaitAsync(r => r.Count == 3) && await TestSupport.EventuallyAsync(() => queue.Peek(1).Count == 0));
         var batches = server.Received.Select(r => JsonDocument.Parse(r.Body).RootElement).ToList();
         Assert.All(server.Received, r => Assert.Equal("/api/launcher/events", r.Path));
         Assert.Equal([50, 50, 21], batches.Select(b => b.GetProperty("events").GetArrayLength()));
@@ -72,7 +72,7 @@ public sealed class CoreReportsTests
     public void WithoutConsent_NothingIsSentOrQueued()
     {
         using var dir = new TempDir();
-        using var server = new LoopbackServer((_, _) => 200);
+        using var server = new LoopbackServer(_ => 200);
         var queuePath = Path.Combine(dir.Path, "queue.jsonl");
         var reporter = Reporter([server.BaseUrl], queuePath, consent: false);
 
@@ -91,7 +91,7 @@ public sealed class CoreReportsTests
     public async Task SendSupport_ReturnsTheCode_OrWhetherItWasDelivered(int status, string answer, string? code, bool delivered)
     {
         using var dir = new TempDir();
-        using var server = new LoopbackServer((_, _) => status, answer);
+        using var server = new LoopbackServer(_ => status, answer);
 
         var result = await Reporter([server.BaseUrl], Path.Combine(dir.Path, "queue.jsonl"))
             .SendSupportAsync(Encoding.UTF8.GetBytes("{\"schema\":1}"));
@@ -107,7 +107,7 @@ public sealed class CoreReportsTests
     public async Task RefusingEndpoint(int first, int second, int left, int requests)
     {
         using var dir = new TempDir();
-        using var server = new LoopbackServer((path, _) => path.StartsWith("/a/") ? first : second);
+        using var server = new LoopbackServer(path => path.StartsWith("/a/") ? first : second);
         var queuePath = Path.Combine(dir.Path, "queue.jsonl");
         var queue = new EventQueue(queuePath);
         queue.Enqueue(LauncherEvent.Create("one"));
@@ -123,7 +123,7 @@ public sealed class CoreReportsTests
     public async Task CorruptQueueLine_IsSkipped_AndDropped()
     {
         using var dir = new TempDir();
-        using var server = new LoopbackServer((_, _) => 200);
+        using var server = new LoopbackServer(_ => 200);
         var queuePath = Path.Combine(dir.Path, "queue.jsonl");
         File.WriteAllText(queuePath, string.Join("\n",
             LauncherEvent.Create("first").ToJsonLine(), "{\"event_id\":", "", LauncherEvent.Create("second").ToJsonLine()) + "\n");
@@ -175,11 +175,5 @@ public sealed class CoreReportsTests
         Assert.Equal(downloadId, DownloadSource.FromExePath(exe));
         Assert.Equal(downloadId is not null, DownloadSource.IsValid(DownloadSource.FromExePath(exe)));
         Assert.Equal(renameTo, DownloadSource.RenameTarget(exe));
-    }
-
-    private static async Task<bool> EmptyAsync(EventQueue queue)
-    {
-        for (var i = 0; i < 100 && queue.Peek(1).Count > 0; i++) await Task.Delay(50);
-        return queue.Peek(1).Count == 0;
     }
 }

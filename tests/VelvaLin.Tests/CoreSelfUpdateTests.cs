@@ -1,9 +1,6 @@
-using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using VelvaLin.Core.Services.SelfUpdater;
-using VelvaLin.Updater.Composition;
-using VelvaLin.Updater.Options;
 using Xunit;
 
 namespace VelvaLin.Tests;
@@ -23,8 +20,7 @@ public sealed class CoreSelfUpdateTests
         using var dir = new TempDir();
         var exe = Path.Combine(dir.Path, "VelvaLin.exe");
         File.WriteAllBytes(exe, OldExe);
-        var mirrors = new Mirrors(Descriptor("2.1.0", NewExe), NewExe, firstMirrorDown: true);
-        var updater = Create(dir, mirrors, exe);
+        var updater = Create(dir, Descriptor("2.1.0", NewExe), NewExe, exe, firstMirrorDown: true);
         var progress = new List<SelfUpdateProgress>();
 
         Assert.Equal(new Version(2, 1, 0), await updater.CheckAsync());
@@ -49,7 +45,7 @@ public sealed class CoreSelfUpdateTests
         var exe = Path.Combine(dir.Path, "VelvaLin.exe");
         File.WriteAllBytes(exe, OldExe);
         var served = corrupt ? NewExe.Reverse().ToArray() : NewExe;
-        var updater = Create(dir, new Mirrors(Descriptor(version, NewExe), served, firstMirrorDown: false), exe);
+        var updater = Create(dir, Descriptor(version, NewExe), served, exe, firstMirrorDown: false);
         var progress = new List<SelfUpdateProgress>();
 
         Assert.False(await updater.CheckAndApplyAsync(new SyncProgress(progress.Add)));
@@ -59,18 +55,19 @@ public sealed class CoreSelfUpdateTests
         Assert.Equal(corrupt, progress.Count > 0);
     }
 
-    private static SelfUpdater Create(TempDir dir, Mirrors handler, string exe)
+    // Mirror a serves nothing when it is down; b always serves the descriptor and the exe.
+    private static SelfUpdater Create(TempDir dir, string descriptor, byte[] served, string exe, bool firstMirrorDown)
     {
-        var options = new UpdaterOptions
+        const string root = "http://127.0.0.1:5098/";
+        var mirror = new UpdaterMirror();
+        foreach (var name in firstMirrorDown ? ["b"] : new[] { "a", "b" })
         {
-            ManifestUrl = "manifest.json",
-            Mirrors =
-            {
-                new MirrorOptions { Name = "a", BaseUrl = "http://127.0.0.1:5098/a/" },
-                new MirrorOptions { Name = "b", BaseUrl = "http://127.0.0.1:5098/b/" },
-            },
-        };
-        var services = UpdaterComposition.Create(options, new UpdaterPaths(dir.Path), innerHandler: handler);
+            mirror.Serve(root + name + "/launcher/version.json", descriptor);
+            mirror.Serve(root + name + "/launcher/VelvaLin.exe", served);
+        }
+        var services = mirror.Compose(
+            "{\"manifestUrl\":\"manifest.json\",\"mirrors\":[{\"name\":\"a\",\"baseUrl\":\"" + root + "a/\"}," +
+            "{\"name\":\"b\",\"baseUrl\":\"" + root + "b/\"}]}", dir.Path);
         return new SelfUpdater(
             () => services.GetOrderedMirrors().Select(m => m.BaseUri.ToString()).ToList(),
             services.RemoteFiles, new Version(1, 0, 0), () => exe);
@@ -78,22 +75,6 @@ public sealed class CoreSelfUpdateTests
 
     private static string Descriptor(string version, byte[] exe) =>
         $$"""{"version":"{{version}}","size":{{exe.Length}},"sha256":"{{Convert.ToHexStringLower(SHA256.HashData(exe))}}"}""";
-
-    private sealed class Mirrors(string descriptor, byte[] exe, bool firstMirrorDown) : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            var path = request.RequestUri!.AbsolutePath;
-            if (firstMirrorDown && path.StartsWith("/a/"))
-                return Task.FromResult(new HttpResponseMessage(HttpStatusCode.ServiceUnavailable));
-            HttpContent? content = path.EndsWith("/launcher/version.json") ? new StringContent(descriptor)
-                : path.EndsWith("/launcher/VelvaLin.exe") ? new ByteArrayContent(exe)
-                : null;
-            return Task.FromResult(content is null
-                ? new HttpResponseMessage(HttpStatusCode.NotFound)
-                : new HttpResponseMessage(HttpStatusCode.OK) { Content = content });
-        }
-    }
 
     private sealed class SyncProgress(Action<SelfUpdateProgress> report) : IProgress<SelfUpdateProgress>
     {

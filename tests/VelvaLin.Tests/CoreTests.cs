@@ -93,6 +93,31 @@ public sealed class CoreTests
     private static string Sha256Hex(string s) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(s)));
 }
 
+/// <summary>Waits and ports the tests share.</summary>
+internal static class TestSupport
+{
+    /// <summary>Polls <paramref name="condition"/> every 50 ms until it holds or the tries run out.</summary>
+    public static async Task<bool> EventuallyAsync(Func<bool> condition, int tries = 100)
+    {
+        for (var i = 0; i < tries; i++)
+        {
+            if (condition()) return true;
+            await Task.Delay(50);
+        }
+        return false;
+    }
+
+    /// <summary>A loopback port nothing listens on (free a moment ago).</summary>
+    public static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+}
+
 /// <summary>A temporary folder removed with the test.</summary>
 internal sealed class TempDir : IDisposable
 {
@@ -144,18 +169,14 @@ internal sealed class FakeBackend : HttpMessageHandler
 internal sealed class LoopbackServer : IDisposable
 {
     private readonly HttpListener _listener = new();
-    private readonly Func<string, byte[], int> _status;
+    private readonly Func<string, int> _status;
     private readonly byte[] _answer;
 
-    public LoopbackServer(Func<string, byte[], int> status, string answer = "{}")
+    public LoopbackServer(Func<string, int> status, string answer = "{}")
     {
         _status = status;
         _answer = Encoding.UTF8.GetBytes(answer);
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        BaseUrl = $"http://127.0.0.1:{port}/";
+        BaseUrl = $"http://127.0.0.1:{TestSupport.FreePort()}/";
         _listener.Prefixes.Add(BaseUrl);
         _listener.Start();
         _ = Task.Run(ServeAsync);
@@ -168,15 +189,8 @@ internal sealed class LoopbackServer : IDisposable
     public sealed record NameValueHeaders(string? Timestamp, string? Nonce, string? Signature);
 
     /// <summary>Waits until <paramref name="done"/> holds for what arrived (or 10 s pass).</summary>
-    public async Task<bool> WaitAsync(Func<IReadOnlyList<(string Path, byte[] Body, NameValueHeaders Headers)>, bool> done)
-    {
-        for (var i = 0; i < 200; i++)
-        {
-            lock (Received) if (done(Received)) return true;
-            await Task.Delay(50);
-        }
-        return false;
-    }
+    public Task<bool> WaitAsync(Func<IReadOnlyList<(string Path, byte[] Body, NameValueHeaders Headers)>, bool> done) =>
+        TestSupport.EventuallyAsync(() => { lock (Received) return done(Received); }, tries: 200);
 
     private async Task ServeAsync()
     {
@@ -191,7 +205,7 @@ internal sealed class LoopbackServer : IDisposable
             var path = context.Request.Url!.AbsolutePath;
             var headers = new NameValueHeaders(context.Request.Headers["X-Zallarex-Timestamp"],
                 context.Request.Headers["X-Zallarex-Nonce"], context.Request.Headers["X-Zallarex-Signature"]);
-            var status = _status(path, buffer.ToArray());
+            var status = _status(path);
             lock (Received) Received.Add((path, buffer.ToArray(), headers));
             context.Response.StatusCode = status;
             await context.Response.OutputStream.WriteAsync(_answer);

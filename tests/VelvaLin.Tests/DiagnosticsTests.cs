@@ -20,7 +20,7 @@ public sealed class DiagnosticsTests
         var targets = new[]
         {
             new DiagnosticTarget("mirror", TargetKind.Mirror, new Uri($"http://localhost:{server.Port}/manifest.json"), 262_144),
-            new DiagnosticTarget("Argus", TargetKind.Argus, server.Uri("http", "/api/ping")),
+            new DiagnosticTarget("Argus", TargetKind.Argus, server.Uri("/api/ping")),
         };
 
         var result = await Run(targets);
@@ -44,8 +44,8 @@ public sealed class DiagnosticsTests
     {
         var targets = new[]
         {
-            new DiagnosticTarget("mirror", TargetKind.Mirror, new Uri($"http://127.0.0.1:{ClosedPort()}/manifest.json")),
-            new DiagnosticTarget("reference", TargetKind.Reference, new Uri($"http://127.0.0.1:{ClosedPort()}/")),
+            new DiagnosticTarget("mirror", TargetKind.Mirror, new Uri($"http://127.0.0.1:{TestSupport.FreePort()}/manifest.json")),
+            new DiagnosticTarget("reference", TargetKind.Reference, new Uri($"http://127.0.0.1:{TestSupport.FreePort()}/")),
         };
 
         var result = await Run(targets);
@@ -150,15 +150,6 @@ public sealed class DiagnosticsTests
         await stream.WriteAsync(bytes);
     }
 
-    private static int ClosedPort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
     /// <summary>Loopback HTTP(S) server: reads a request head, then lets <c>serve</c> answer.</summary>
     private sealed class LoopbackServer : IAsyncDisposable
     {
@@ -204,7 +195,7 @@ public sealed class DiagnosticsTests
 
         public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
 
-        public Uri Uri(string scheme = "http", string path = "/manifest.json") => new($"{scheme}://127.0.0.1:{Port}{path}");
+        public Uri Uri(string path = "/manifest.json") => new($"http://127.0.0.1:{Port}{path}");
 
         public async ValueTask DisposeAsync()
         {
