@@ -9,7 +9,7 @@ namespace VelvaLin.Tests;
 /// <summary>
 /// Reports through LauncherReporter against a loopback server: the signed launch report, the
 /// durable event queue flushed in batches, consent, refusals; plus the first-run funnel and the
-/// download id / exe rename rules.
+/// download id / exe rename rules and a spoofer driver rule.
 /// </summary>
 public sealed class CoreReportsTests
 {
@@ -175,5 +175,12 @@ public sealed class CoreReportsTests
         Assert.Equal(downloadId, DownloadSource.FromExePath(exe));
         Assert.Equal(downloadId is not null, DownloadSource.IsValid(DownloadSource.FromExePath(exe)));
         Assert.Equal(renameTo, DownloadSource.RenameTarget(exe));
+    }
+
+    [Fact]
+    public void SpoofTraces_DriverWithoutImagePath_IsNotUnderAFolder()
+    {
+        Assert.False(SpoofTraces.IsThrowawayDriver("QwZxHjkLmNpR", null, @"C:\Users\p", @"C:\Windows\Temp"));
+        Assert.True(SpoofTraces.IsThrowawayDriver("QwZxHjkLmNpR", @"C:\Users\p\QwZxHjkLmNpR.sys", @"C:\Users\p", @"C:\Windows\Temp"));
     }
 }

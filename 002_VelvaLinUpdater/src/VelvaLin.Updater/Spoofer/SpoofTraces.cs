@@ -116,7 +116,7 @@ public static partial class SpoofTraces {
 	}
 
 	private static bool IsUnder(string? path, string? folder)
-		=> !string.IsNullOrEmpty(folder) && path.StartsWith(folder.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase);
+		=> !string.IsNullOrEmpty(folder) && path is not null && path.StartsWith(folder.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase);
 
 	[GeneratedRegex(@"^[A-Za-z0-9]{8,}$")]
 	private static partial Regex AlphaNumeric();
