@@ -24,7 +24,7 @@ public sealed class LauncherWebPage : Grid
     /* Виртуальный хост, за которым лежит папка со шрифтами страниц. */
     private const string FontsHost = "launcher.local";
 
-    private readonly Microsoft.Web.WebView2.Wpf.WebView2CompositionControl _view = new()
+    private Microsoft.Web.WebView2.Wpf.WebView2CompositionControl _view = new()
     {
         DefaultBackgroundColor = System.Drawing.Color.Transparent,
     };
@@ -38,7 +38,15 @@ public sealed class LauncherWebPage : Grid
     {
         Children.Add(_view);
         Loaded += async (_, _) => await InitAsync();
-        Unloaded += (_, _) => _view.Dispose();
+        /* Выгрузка освобождает WebView2; на его место встаёт новый, и следующая загрузка поднимает страницу заново. */
+        Unloaded += (_, _) =>
+        {
+            _view.Dispose();
+            Children.Remove(_view);
+            _view = new() { DefaultBackgroundColor = System.Drawing.Color.Transparent };
+            Children.Add(_view);
+            _ready = false;
+        };
     }
 
     public string? Html { get => (string?)GetValue(HtmlProperty); set => SetValue(HtmlProperty, value); }
