@@ -58,22 +58,22 @@ public static class UpdaterComposition
             mirrorRanking);
 
         var atomicFileReplacer = new AtomicFileReplacer();
-        var verificationCacheWriter = new AtomicFileWriter(atomicFileReplacer);
-        var verificationCache = new VerificationCache(paths.VerificationCacheFile, verificationCacheWriter);
+        var fileWriter = new AtomicFileWriter(atomicFileReplacer);
+        var verificationCache = new VerificationCache(paths.VerificationCacheFile, fileWriter);
         var stateStore = new JsonFileStore<UpdaterState>(
             paths.StateFile,
-            writer: verificationCacheWriter,
+            writer: fileWriter,
             timeProvider: clock);
         var verifier = new ClientVerifier(
             hasher, verificationCache, options, timeProvider: clock, mediaProbe: new SystemStorageMediaProbe());
 
-        var fileUrlResolver1 = fileUrlResolver ?? new MirrorFileUrlResolver(mirrorProvider, options);
+        var urlResolver = fileUrlResolver ?? new MirrorFileUrlResolver(mirrorProvider, options);
         var bandwidthLimiter = new TokenBucketBandwidthLimiter(clock);
         var downloader = new ResumableFileDownloader(
             new ThrottledRemoteFileClient(remoteFiles, bandwidthLimiter), mirrorProvider, options, clock);
         var packageInstaller = new PackageInstaller(options, atomicFileReplacer);
         var patcher = new ClientPatcher(
-            fileUrlResolver1, downloader, packageInstaller, hasher, verificationCache, options,
+            urlResolver, downloader, packageInstaller, hasher, verificationCache, options,
             new SystemDiskSpaceProbe(), clock, mirrorProvider);
         var gameUpdater = new GameUpdater(
             manifestProvider, verifier, patcher, verificationCache, stateStore, options, gameProcessDetector, clock);
