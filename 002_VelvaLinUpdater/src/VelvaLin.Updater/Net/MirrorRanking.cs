@@ -237,9 +237,7 @@ public sealed class MirrorRanking
             okOrder = [leader.Mirror, .. ok.Where(r => r != leader).Select(r => r.Mirror)];
         }
 
-        var provider = _mirrors;
-        var order = okOrder.Concat(fragmented).ToList();
-        provider.SetPreferredOrder(order);
+        _mirrors.SetPreferredOrder(okOrder.Concat(fragmented).ToList());
 
         foreach (var result in results)
         {
