@@ -77,8 +77,7 @@ public sealed class HttpRemoteFileClient : IRemoteFileClient
 
             using var buffer = new MemoryStream(capacity);
             await stream.CopyToAsync(buffer, ct).ConfigureAwait(false);
-            var bytes = buffer.GetBuffer();
-            return DecodeText(bytes, (int)buffer.Length, response.Content.Headers.ContentType?.CharSet);
+            return DecodeText(buffer.GetBuffer(), (int)buffer.Length, response.Content.Headers.ContentType?.CharSet);
         }
         catch (Exception ex) when (ex is IOException or HttpRequestException)
         {
