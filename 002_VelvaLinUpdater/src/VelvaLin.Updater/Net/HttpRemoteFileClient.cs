@@ -126,7 +126,7 @@ public sealed class HttpRemoteFileClient : IRemoteFileClient
 
                         EnsureNotCompressed(uri, response);
                         Stream body = await OpenBodyAsync(response, uri, ct).ConfigureAwait(false);
-                        return new RemoteContent(body, range.From!.Value, range.HasLength ? range.Length : null, false, response);
+                        return new RemoteContent(body, range.From.Value, range.HasLength ? range.Length : null, false, response);
                         }
 
                     case HttpStatusCode.OK:

@@ -57,7 +57,7 @@ public sealed class MirrorFileUrlResolver : IFileUrlResolver
         HashSet<Uri> seenBases = [];
         foreach (MirrorEndpoint mirror in _mirrors.GetOrderedMirrors())
         {
-            Uri baseUri = MirrorProvider.NormalizeBaseUri(mirror.BaseUri!);
+            Uri baseUri = MirrorProvider.NormalizeBaseUri(mirror.BaseUri);
             // Базовый адрес запоминается, чтобы то же зеркало из манифеста не добавилось повторно.
             seenBases.Add(baseUri);
             Uri fileUri = new(baseUri, relative);

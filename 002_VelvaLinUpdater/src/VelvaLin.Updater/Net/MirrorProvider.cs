@@ -44,7 +44,7 @@ public sealed class MirrorProvider : IMirrorProvider
             // Сначала переданные зеркала в заданном порядке, затем остальные — в порядке настроек.
             _preferred = withKey
                 .Select(k => _mirrors.First(m => m.BaseUri == k))
-                .Concat(_mirrors.Where(m => !withKey.Contains(m.BaseUri!)))
+                .Concat(_mirrors.Where(m => !withKey.Contains(m.BaseUri)))
                 .ToArray();
         }
     }
@@ -65,7 +65,7 @@ public sealed class MirrorProvider : IMirrorProvider
             List<(MirrorEndpoint Mirror, long Sequence)> stale = [];
             foreach (MirrorEndpoint mirror in _preferred)
             {
-                if (_degraded.TryGetValue(mirror.BaseUri!, out long sequence))
+                if (_degraded.TryGetValue(mirror.BaseUri, out long sequence))
                 {
                     stale.Add((mirror, sequence));
                 }
