@@ -3,7 +3,7 @@ using VelvaLin.Updater.Options;
 namespace VelvaLin.Updater.Download;
 
 /// <summary>
-/// Bekleme süresi hesabı. Saf fonksiyon (bkz. C-35).
+/// The wait before a retry: the base delay doubled per failed attempt, capped at the maximum. A pure function.
 /// </summary>
 public static class RetryBackoff
 {
@@ -15,7 +15,7 @@ public static class RetryBackoff
         ArgumentOutOfRangeException.ThrowIfNegative(baseDelayMs);
         ArgumentOutOfRangeException.ThrowIfNegative(maxDelayMs);
 
-        // 2^30, baseDelayMs ile çarpılınca long'un rahat içine sığar; yine de earlier-cap min ile.
+        // baseDelayMs times 2^30 fits in a long with room to spare; the delay is still capped by the min below.
         var exponent = Math.Min(failedAttempt - 1, MaxExponent);
         var exponential = (long)baseDelayMs << exponent;
         return TimeSpan.FromMilliseconds(Math.Min(exponential, maxDelayMs));
