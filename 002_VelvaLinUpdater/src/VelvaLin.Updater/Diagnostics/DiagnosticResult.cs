@@ -1,21 +1,21 @@
 namespace VelvaLin.Updater.Diagnostics;
 
-/// <summary>Bir TCP/TLS/HTTP denetiminin izlediği hedef.</summary>
-/// <param name="ProbeBytes">HTTP denetiminde alınan ilk bayt. Manifesti (birkaç KB) erken okur.</param>
+/// <summary>The target of one TCP/TLS/HTTP check.</summary>
+/// <param name="ProbeBytes">The first bytes the HTTP stage reads. The default takes in a manifest of a few KB.</param>
 public sealed record DiagnosticTarget(string Name, TargetKind Kind, Uri Probe, int ProbeBytes = 4096);
 
-/// <summary>Bir hedefe yapılan denetimin dökümü. Sıra ve eşik için bkz. C-37.</summary>
+/// <summary>The outcome of the check of one target, stage by stage.</summary>
 public sealed record TargetCheck
 {
     public required DiagnosticTarget Target { get; init; }
 
-    /// <summary>Hangi aşama patladı. <see cref="FailedStage.None"/> = her şey yolunda.</summary>
+    /// <summary>The stage that failed; <see cref="FailedStage.None"/> when all went well.</summary>
     public FailedStage FailedAt { get; init; }
 
-    /// <summary>İnsan okur döküm: <c>IOException: ...</c> ya da iki kere denemenin hikâyesi.</summary>
+    /// <summary>A readable account: <c>IOException: ...</c>, or the story of both connect attempts.</summary>
     public string? Error { get; init; }
 
-    /// <summary>Bkz. C-41. <c>.NET SocketException</c> enum'undan, canlı gözlendi: <c>HostNotFound</c> (11001), <c>ConnectionRefused</c> (10061), <c>TimedOut</c> (10060).</summary>
+    /// <summary>A name from the <c>SocketError</c> enum, as seen live: <c>HostNotFound</c> (11001), <c>ConnectionRefused</c> (10061), <c>TimedOut</c> (10060); at the TLS stage a <see cref="ConnectionDiagnostics.TlsKind"/> key.</summary>
     public string? ErrorKind { get; init; }
 
     public IReadOnlyList<string> Addresses { get; init; } = [];
@@ -25,7 +25,7 @@ public sealed record TargetCheck
     public int? ConnectMs { get; init; }
     public int? TlsMs { get; init; }
 
-    /// <summary>Bkz. C-40. <c>RemoteCertificateNameMismatch</c> / <c>RemoteCertificateChainErrors</c> / <c>RemoteCertificateNotAvailable</c>, en çok önce gelenden.</summary>
+    /// <summary><c>RemoteCertificateNameMismatch</c> / <c>RemoteCertificateChainErrors</c> / <c>RemoteCertificateNotAvailable</c>, the earliest first.</summary>
     public string? CertificateProblem { get; init; }
 
     public string? CertificateIssuer { get; init; }

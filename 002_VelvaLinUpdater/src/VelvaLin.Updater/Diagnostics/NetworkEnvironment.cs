@@ -1,31 +1,31 @@
 namespace VelvaLin.Updater.Diagnostics;
 
-/// <summary>İnternet çekmeyen makinede zaten her şey boşlanır; çıktının başına gelir (bkz. C-38).</summary>
+/// <summary>The machine's network as the diagnosis saw it; on a machine without internet the lists are simply empty.</summary>
 public sealed record NetworkEnvironment
 {
     public bool NetworkAvailable { get; init; }
     public IReadOnlyList<string> Adapters { get; init; } = [];
 
-    /// <summary>İsmi VPN'e benzeyenler. Fortinet/Cisco'da sistem proxy'si boş olabiliyor, bu yüzden yalnız ona bakmak yanıltıyor.</summary>
+    /// <summary>Adapters whose name looks like a VPN. With Fortinet or Cisco the system proxy can be empty, so the proxy alone misleads.</summary>
     public IReadOnlyList<string> VpnAdapters { get; init; } = [];
 
     public IReadOnlyList<string> DnsServers { get; init; } = [];
 
-    /// <summary>Sistem proxy'si; <c>http://dahili:8080</c> ya da <c>PAC: ...</c>.</summary>
+    /// <summary>The system proxy: <c>http://proxy:8080</c> or <c>PAC: ...</c>.</summary>
     public string? Proxy { get; init; }
 }
 
-/// <summary>Tüm döküm. <see cref="Checks"/> sırayla, <see cref="SupportReport"/> bunu basar.</summary>
+/// <summary>The whole diagnosis. <see cref="Checks"/> in the order of the targets; <see cref="SupportReport"/> writes it out.</summary>
 public sealed record DiagnosticResult
 {
     public required DateTimeOffset StartedUtc { get; init; }
     public required int DurationMs { get; init; }
     public required ConnectionVerdict Verdict { get; init; }
 
-    /// <summary>Yalnızca bir hizmetin tamamı erişilemezken anlamlı; alt adres değiliz, ayrı ayrı denendik.</summary>
+    /// <summary>Meaningful only while every target of one service fails; each target was tried on its own.</summary>
     public FailedStage BlockStage { get; init; }
 
-    /// <summary>En patlak servisten (Manifest'i aldıysak). Otoritatif süredir (S-43).</summary>
+    /// <summary>The machine clock minus a server's <c>Date</c>: our own servers' first, a reference site's otherwise.</summary>
     public int? ClockSkewSeconds { get; init; }
 
     public required NetworkEnvironment Network { get; init; }
