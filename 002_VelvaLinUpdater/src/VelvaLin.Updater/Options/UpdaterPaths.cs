@@ -2,7 +2,7 @@ namespace VelvaLin.Updater.Options;
 
 /// <summary>
 /// Пути служебных файлов обновлятора. Корень — папка данных лаунчера
-/// (по умолчанию <c>%AppData%\LoeLauncher</c>).
+/// (по умолчанию <c>%AppData%\VelvaLin</c>).
 ///
 /// Файлы обновлятора:
 /// <list type="bullet">
@@ -35,7 +35,7 @@ public sealed class UpdaterPaths
     /// <summary>Кэш проверки локальных файлов.</summary>
     public string VerificationCacheFile => Path.Combine(AppDataDirectory, "verify-cache.json");
 
-    /// <summary>Пути служебных файлов в папке <c>%AppData%\LoeLauncher</c>.</summary>
+    /// <summary>Пути служебных файлов в папке <c>%AppData%\VelvaLin</c>.</summary>
     public static UpdaterPaths Default() =>
         new(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VelvaLin"));
 }
