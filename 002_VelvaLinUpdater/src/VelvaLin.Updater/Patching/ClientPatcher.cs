@@ -270,13 +270,13 @@ public sealed class ClientPatcher : IClientPatcher
         IReadOnlyList<ManifestFile> batch,
         IReadOnlyList<(IReadOnlyList<ManifestFile> Lane, int Workers)> lanes)
     {
-        long existing = 0;
+        long missing = 0;
         foreach (var file in batch)
         {
-            existing = SaturatingAdd(existing, Math.Max(0, Math.Max(0, file.Size) - GetExistingSize(clientDir, file)));
+            missing = SaturatingAdd(missing, Math.Max(0, Math.Max(0, file.Size) - GetExistingSize(clientDir, file)));
         }
 
-        long required = existing;
+        long required = missing;
         foreach (var lane in lanes)
         {
             if (lane.Lane.Count == 0 || lane.Workers <= 0)
@@ -888,4 +888,5 @@ public sealed class ClientPatcher : IClientPatcher
         }
 
         public void OnBytesDiscarded(long count) => _inner.OnBytesDiscarded(count);
-    } }
+    }
+}
