@@ -296,9 +296,9 @@ public sealed class JsonManifestParser(IFileHasherProvider hashers, UpdaterOptio
 
         // Число в строке тоже принимается.
         if (value.ValueKind == JsonValueKind.String &&
-            long.TryParse(value.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out long text))
+            long.TryParse(value.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out long parsed))
         {
-            return text;
+            return parsed;
         }
 
         throw new ManifestFormatException(
