@@ -109,7 +109,7 @@ public sealed class GameUpdater : IGameUpdater
         IProgress<UpdateProgress>? progress,
         CancellationToken ct)
     {
-        // 1. Manifest.
+        // Manifest.
         GameManifest manifest;
         if (request.Manifest is not null)
         {
@@ -136,7 +136,7 @@ public sealed class GameUpdater : IGameUpdater
             }
         }
 
-        // 2. Проверка файлов клиента.
+        // Проверка файлов клиента.
         Report(progress, new UpdateProgress { Phase = UpdatePhase.Verifying });
         VerificationReport report;
         try
@@ -192,7 +192,7 @@ public sealed class GameUpdater : IGameUpdater
             };
         }
 
-        // 3. Докачка не запрошена: только проверка.
+        // Докачка не запрошена: только проверка.
         if (!request.DownloadMismatches)
         {
             state.Value.LastVerification = CreateRecord(clientDir, manifest, request.Mode, false, mismatchCount, UtcNow());
@@ -206,7 +206,7 @@ public sealed class GameUpdater : IGameUpdater
             };
         }
 
-        // 4. Пока игра запущена, файлы не трогаем.
+        // Пока игра запущена, файлы не трогаем.
         if (IsGameRunning(clientDir))
         {
             state.Value.LastVerification = CreateRecord(clientDir, manifest, request.Mode, false, mismatchCount, UtcNow());
