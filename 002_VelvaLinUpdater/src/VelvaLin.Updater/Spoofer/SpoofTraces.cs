@@ -28,7 +28,6 @@ public static partial class SpoofTraces {
 	};
 	// Registered driver service names; a bare exact-name match, so keep
 	// entries specific.
-	private static readonly HashSet<string> AllowedOutsideDriversPlaceholder = null!;
 	private static readonly HashSet<string> KnownDriverServices = new(StringComparer.OrdinalIgnoreCase) {
 		"L2Helper",
 	};
