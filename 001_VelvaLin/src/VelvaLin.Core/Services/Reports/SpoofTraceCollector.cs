@@ -21,7 +21,7 @@ public static class SpoofTraceCollector
         Add(traces, DriverTraces);
         Add(traces, ProcessTraces);
         Add(traces, () => ValueTraces(system));
-        return traces.Distinct().Take(32).ToList();
+        return traces.Distinct().Take(SpoofTraces.MaxTraces).ToList();
     }
 
     // Единственный try на проверку: одна проверка не роняет весь сбор
