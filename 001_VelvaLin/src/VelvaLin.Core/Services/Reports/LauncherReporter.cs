@@ -224,9 +224,9 @@ public sealed class LauncherReporter : ILauncherReporter
 
             using var request = new HttpRequestMessage(HttpMethod.Post, uri) { Content = new ByteArrayContent(body) };
             request.Content.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-            request.Headers.Add("X-Zallarex-Timestamp", timestamp.ToString(System.Globalization.CultureInfo.InvariantCulture));
-            request.Headers.Add("X-Zallarex-Nonce", nonce);
-            request.Headers.Add("X-Zallarex-Signature", ReportSignature.Compute(_key, timestamp, nonce, body));
+            request.Headers.Add(ReportSignature.TimestampHeader, timestamp.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            request.Headers.Add(ReportSignature.NonceHeader, nonce);
+            request.Headers.Add(ReportSignature.SignatureHeader, ReportSignature.Compute(_key, timestamp, nonce, body));
 
             using var response = await _http.SendAsync(request);
             var responseBody = await response.Content.ReadAsStringAsync();
