@@ -96,7 +96,7 @@ public static class AppServices
     /// </remarks>
     private static UpdaterServices CreateUpdater(IGameLauncher gameLauncher)
     {
-        var fileOverride = BundledConfig.OverridePath("updater.json");
+        var fileOverride = BundledConfig.OverridePath(UpdaterOptionsLoader.FileName);
         var source = fileOverride ?? "updater.json (встроенный)";
 
         UpdaterOptions options;
@@ -110,7 +110,7 @@ public static class AppServices
             }
             else
             {
-                var embedded = BundledConfig.ReadEmbedded("updater.json");
+                var embedded = BundledConfig.ReadEmbedded(UpdaterOptionsLoader.FileName);
                 options = embedded is not null
                     ? UpdaterOptionsLoader.Parse(embedded)
                     : new UpdaterOptions();
