@@ -28,7 +28,10 @@ public sealed class ReportsOptions
     {
         try
         {
-            var overridePath = BundledConfig.OverridePath(FileName); string? json = overridePath is not null ? File.ReadAllText(overridePath) : BundledConfig.ReadEmbedded(FileName); if (json is null) return new(); var options = JsonSerializer.Deserialize<ReportsOptions>(json, JsonOptions) ?? new();
+            var overridePath = BundledConfig.OverridePath(FileName);
+            string? json = overridePath is not null ? File.ReadAllText(overridePath) : BundledConfig.ReadEmbedded(FileName);
+            if (json is null) return new();
+            var options = JsonSerializer.Deserialize<ReportsOptions>(json, JsonOptions) ?? new();
             // Эндпоинты из файла/оверрайда проходят ту же https-проверку, что и
             // адрес обновлений: отчёт уходит POST'ом с подписью и заголовками,
             // простой текст по ним слать нельзя. Небезопасные адреса выбрасываются.
