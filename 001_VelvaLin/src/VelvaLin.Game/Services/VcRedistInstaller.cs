@@ -149,7 +149,7 @@ public sealed class VcRedistInstaller
         {
             using var view = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
             using var key = view.OpenSubKey(@"SOFTWARE\Microsoft\VisualStudio\14.0\VC\Runtimes\X86");
-            return key?.GetValue("Installed") is int v and 1;
+            return key?.GetValue("Installed") is 1;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException or PlatformNotSupportedException)
         {
