@@ -47,10 +47,10 @@ public sealed class TrayIcon : IDisposable
         _window.AddHook(WndProc);
 
         // Значок лаунчера из его exe; не вышло — системный значок приложения.
-        var large = new IntPtr[1];
-        if (exePath is not null && ExtractIconEx(exePath, 0, null, large, 1) > 0 && large[0] != IntPtr.Zero)
+        var small = new IntPtr[1];
+        if (exePath is not null && ExtractIconEx(exePath, 0, null, small, 1) > 0 && small[0] != IntPtr.Zero)
         {
-            _icon = large[0];
+            _icon = small[0];
             _ownsIcon = true;
         }
         else
