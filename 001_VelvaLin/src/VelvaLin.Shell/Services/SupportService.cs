@@ -58,9 +58,9 @@ public sealed class SupportService
             var suffix = AppServices.Updater.Options.ManifestUrl?.Trim().TrimStart('/') ?? string.Empty;
             foreach (var mirror in AppServices.Updater.GetOrderedMirrors())
             {
-                var opens = new Uri(mirror.BaseUri.AbsoluteUri.TrimEnd('/') + "/");
+                var root = new Uri(mirror.BaseUri.AbsoluteUri.TrimEnd('/') + "/");
                 var deep = suffix.Length > 0 && Uri.TryCreate(suffix, UriKind.Relative, out var rel)
-                    ? new Uri(opens, rel) : opens;
+                    ? new Uri(root, rel) : root;
                 targets.Add(new Diag.DiagnosticTarget(mirror.Name, Diag.TargetKind.Mirror, deep, 262_144));
             }
         }
@@ -333,8 +333,8 @@ public sealed class SupportService
             // Хвост режем по границе строки: после Seek он начинается посреди записи журнала.
             if (offset > 0)
             {
-                var break_ = tail.IndexOf('\n');
-                if (break_ >= 0) tail = tail[(break_ + 1)..];
+                var newline = tail.IndexOf('\n');
+                if (newline >= 0) tail = tail[(newline + 1)..];
             }
             return RedactUser(tail);
         }
