@@ -27,22 +27,22 @@ public sealed class ConfigSettingsStore : ISettingsStore
             s.FirstRunCompleted, s.ConsentVersion);
     }
 
-    public void Save(ShellSettings v)
+    public void Save(ShellSettings settings)
     {
         var s = _config.Settings;
-        s.GameClientPath = v.GamePath;
-        s.Language = v.Language;
-        s.GameLanguage = v.GameLanguage;
-        s.SpeedLimitEnabled = v.SpeedLimitEnabled;
-        s.SpeedLimitMBps = v.SpeedLimitMBps;
-        s.AfterLaunchBehavior = v.AfterLaunch switch
+        s.GameClientPath = settings.GamePath;
+        s.Language = settings.Language;
+        s.GameLanguage = settings.GameLanguage;
+        s.SpeedLimitEnabled = settings.SpeedLimitEnabled;
+        s.SpeedLimitMBps = settings.SpeedLimitMBps;
+        s.AfterLaunchBehavior = settings.AfterLaunch switch
         {
             AfterLaunchAction.Keep => "keep",
             AfterLaunchAction.Close => "close",
             _ => "minimize"
         };
-        s.FirstRunCompleted = v.FirstRunCompleted;
-        s.ConsentVersion = v.ConsentVersion;
+        s.FirstRunCompleted = settings.FirstRunCompleted;
+        s.ConsentVersion = settings.ConsentVersion;
         _config.Save();
     }
 }
