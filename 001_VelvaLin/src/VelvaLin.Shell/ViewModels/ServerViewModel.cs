@@ -21,7 +21,7 @@ public sealed class ServerViewModel : ObservableObject
 	private ImageSource? art;
 	private double artPositionX;
 	private double artPositionY;
-	private VelvaLin.Core.Services.Content.LauncherContent.ServerInfo? @override;
+	private VelvaLin.Core.Services.Content.LauncherContent.ServerInfo? overrideInfo;
 	private string? overrideArtUrl;
 
 	public ServerViewModel(ServerInfo info, ServerStatus status = ServerStatus.Online)
@@ -97,15 +97,15 @@ public sealed class ServerViewModel : ObservableObject
 	{
 		get
 		{
-			var text = this.@override?.Description.Get(Loc.Instance.Language);
+			var text = this.overrideInfo?.Description.Get(Loc.Instance.Language);
 			return string.IsNullOrEmpty(text) ? this.Info.Description.Get(Loc.Instance.Language) : text;
 		}
 	}
 
-	public IReadOnlyList<string> Stats => Pick(this.@override?.Stats)
+	public IReadOnlyList<string> Stats => Pick(this.overrideInfo?.Stats)
 		?? this.Info.Stats.Select(s => s.Get(Loc.Instance.Language)).ToList();
 
-	public IReadOnlyList<string> Tags => Pick(this.@override?.Tags)
+	public IReadOnlyList<string> Tags => Pick(this.overrideInfo?.Tags)
 		?? this.Info.Tags.Select(s => s.Get(Loc.Instance.Language)).ToList();
 
 	/// <summary>
@@ -128,7 +128,7 @@ public sealed class ServerViewModel : ObservableObject
 	/// </summary>
 	public void ApplyInfo(Core.Services.Content.LauncherContent.ServerInfo? info)
 	{
-		this.@override = info;
+		this.overrideInfo = info;
 		(this.ArtPositionX, this.ArtPositionY) = CoverImage.ParseCssPosition(
 			!string.IsNullOrEmpty(info?.ArtPosition) ? info.ArtPosition : this.Info.ArtPosition);
 		var url = info?.Art;
