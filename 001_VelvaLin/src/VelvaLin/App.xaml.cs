@@ -90,25 +90,24 @@ public partial class App : Application
 
         // Глобальный обработчик — последняя линия обороны: всё, что не поймали ViewModel-уровень
         // и фоновые сервисы, должно попасть в лог И быть показано игроку вместо тихого закрытия.
-        var unhandledException = this;
-        unhandledException.DispatcherUnhandledException += (_, ex) =>
+        DispatcherUnhandledException += (_, args) =>
         {
-            Log.Fatal(ex.Exception, "Необработанное исключение в UI-потоке");
-            ex.Handled = true;
-            _reporter?.Track(LauncherEvent.FromException(ex.Exception, "ui"));
+            Log.Fatal(args.Exception, "Необработанное исключение в UI-потоке");
+            args.Handled = true;
+            _reporter?.Track(LauncherEvent.FromException(args.Exception, "ui"));
             MessageBox.Show(
-                $"Критическая ошибка:\n\n{ex.Exception.Message}",
+                $"Критическая ошибка:\n\n{args.Exception.Message}",
                 "VelvaLin — Ошибка",
                 MessageBoxButton.OK,
                 MessageBoxImage.Error);
             Shutdown(1);
         };
-        AppDomain.CurrentDomain.UnhandledException += (_, ex) =>
+        AppDomain.CurrentDomain.UnhandledException += (_, args) =>
         {
-            if (ex.ExceptionObject is Exception excp)
+            if (args.ExceptionObject is Exception ex)
             {
-                Log.Fatal(excp, "Необработанное исключение (не UI-поток)");
-                _reporter?.Track(LauncherEvent.FromException(excp, "background"));
+                Log.Fatal(ex, "Необработанное исключение (не UI-поток)");
+                _reporter?.Track(LauncherEvent.FromException(ex, "background"));
             }
         };
 
