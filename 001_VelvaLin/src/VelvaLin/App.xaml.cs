@@ -120,8 +120,7 @@ public partial class App : Application
         var launchedByAutoStart = e.Args.Any(a => string.Equals(a, autoStartArg, StringComparison.OrdinalIgnoreCase));
 
         // Одиночный экземпляр — Local-mutex. Второй экземпляр разворачивает окно первого и завершается.
-        var createdNew = false;
-        _singleInstance = new Mutex(initiallyOwned: true, SingleInstanceMutexName, out createdNew);
+        _singleInstance = new Mutex(initiallyOwned: true, SingleInstanceMutexName, out var createdNew);
         // После самообновления парный экземпляр запускается мгновенно — handover дождаться.
         if (!createdNew && afterUpdate)
         {
