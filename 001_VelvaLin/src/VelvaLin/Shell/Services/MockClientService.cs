@@ -215,8 +215,7 @@ public sealed class MockClientService : IClientService
 
             case ClientState.Launching:
                 Start(s with { State = ClientState.Running, Session = TimeSpan.Zero });
-                var settings = _settings();
-                switch (settings.after)
+                switch (_settings().after)
                 {
                     case AfterLaunchAction.MinimizeToTray:
                         Notification?.Invoke(this, Loc.Instance.Get("toastMin"));
