@@ -92,10 +92,10 @@ public partial class TopBar : UserControl
     // for the margin of the popup's child.
     static void AlignDropdown(Popup popup, FrameworkElement anchor, FrameworkElement card)
     {
-        Thickness stepClear = popup.Child is FrameworkElement { Margin: var margin } ? margin : default;
+        Thickness childMargin = popup.Child is FrameworkElement { Margin: var margin } ? margin : default;
         var cardWidth = double.IsNaN(card.Width) ? card.ActualWidth : card.Width;
-        popup.HorizontalOffset = anchor.ActualWidth - cardWidth - stepClear.Left;
-        popup.VerticalOffset = anchor.ActualHeight - DropdownRaise - stepClear.Top;
+        popup.HorizontalOffset = anchor.ActualWidth - cardWidth - childMargin.Left;
+        popup.VerticalOffset = anchor.ActualHeight - DropdownRaise - childMargin.Top;
     }
 
     private void OnMinimizeClick(object sender, RoutedEventArgs e)
