@@ -5,7 +5,7 @@ using VelvaLin.Shell.Services;
 
 namespace VelvaLin.Shell.Views;
 
-// Реализация article-view.jsx: переключается в корневом представлении шелла, не наложением.
+// Статья записи: переключается в корневом представлении шелла, не наложением.
 public partial class ArticleView : UserControl
 {
     public ArticleView()

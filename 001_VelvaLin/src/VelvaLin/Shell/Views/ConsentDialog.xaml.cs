@@ -11,7 +11,6 @@ namespace VelvaLin.Shell.Views;
 // Согласие на шаг установки. Диалог — наложение, а не переключение корневого представления.
 public partial class ConsentDialog : UserControl
 {
-    // per components.json modal.animation «base».
     private static readonly TimeSpan AppearDuration = TimeSpan.FromMilliseconds(150);
 
     public ConsentDialog()

@@ -2,7 +2,7 @@ using System.Windows.Controls;
 
 namespace VelvaLin.Shell.Views;
 
-// Представление creators-view.jsx; разметка целиком в XAML.
+// Страница «Авторам контента»; разметка целиком в XAML.
 public partial class CreatorsView : UserControl
 {
     public CreatorsView() => InitializeComponent();

@@ -11,7 +11,6 @@ namespace VelvaLin.Shell.Views;
 // Карточка первого запуска: наложение поверх активной страницы, а не её подмена.
 public partial class FirstRunDialog : UserControl
 {
-    // per components.json modal.animation «base».
     private static readonly TimeSpan AppearDuration = TimeSpan.FromMilliseconds(150);
 
     public FirstRunDialog()
