@@ -24,10 +24,7 @@ public sealed class LauncherWebPage : Grid
     /* Виртуальный хост, за которым лежит папка со шрифтами страниц. */
     private const string FontsHost = "launcher.local";
 
-    private Microsoft.Web.WebView2.Wpf.WebView2CompositionControl _view = new()
-    {
-        DefaultBackgroundColor = System.Drawing.Color.Transparent,
-    };
+    private Microsoft.Web.WebView2.Wpf.WebView2CompositionControl _view = CreateView();
 
     private static System.Threading.Tasks.Task<Microsoft.Web.WebView2.Core.CoreWebView2Environment>? _environment;
 
@@ -43,11 +40,16 @@ public sealed class LauncherWebPage : Grid
         {
             _view.Dispose();
             Children.Remove(_view);
-            _view = new() { DefaultBackgroundColor = System.Drawing.Color.Transparent };
+            _view = CreateView();
             Children.Add(_view);
             _ready = false;
         };
     }
+
+    private static Microsoft.Web.WebView2.Wpf.WebView2CompositionControl CreateView() => new()
+    {
+        DefaultBackgroundColor = System.Drawing.Color.Transparent,
+    };
 
     public string? Html { get => (string?)GetValue(HtmlProperty); set => SetValue(HtmlProperty, value); }
     public string? Url { get => (string?)GetValue(UrlProperty); set => SetValue(UrlProperty, value); }
