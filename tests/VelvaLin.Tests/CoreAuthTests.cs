@@ -47,7 +47,7 @@ public sealed class CoreAuthTests
     }
 
     [Fact]
-    public async Task Totp_SecondStep_WithoutRememberMe_NothingIsStoredEvenAfterRefresh()
+    public async Task Totp_SecondStep_WithoutRememberMe_NothingIsStoredEvenAfterRefresh_AndSignOutRevokesIt()
     {
         var backend = new FakeBackend()
             .On("POST /api/auth/login", HttpStatusCode.OK, new { step = "totp_required", challenge_id = "c9" })
@@ -55,8 +55,10 @@ public sealed class CoreAuthTests
                 body!.Value.GetProperty("code").GetString() == "123456"
                     ? Authenticated("a1", "r1")
                     : new { step = "totp_required", challenge_id = "c9" }))
-            .On("POST /api/auth/refresh", HttpStatusCode.OK, new { access_token = "a2", refresh_token = "r2" });
+            .On("POST /api/auth/refresh", HttpStatusCode.OK, new { access_token = "a2", refresh_token = "r2" })
+            .On("POST /api/auth/logout", HttpStatusCode.OK, new { ok = true });
         var storage = new MemoryTokenStorage();
+        storage.Save("remembered-earlier");
         var auth = Service(backend, storage);
 
         var totp = await Assert.ThrowsAsync<TotpRequiredException>(() => auth.LoginAsync("hero", "secret", false));
@@ -70,6 +72,9 @@ public sealed class CoreAuthTests
         var refreshed = await auth.RefreshAsync(result.RefreshToken);
         Assert.False(refreshed.RememberMe);
         Assert.Null(storage.Load());
+
+        await auth.LogoutAsync();
+        Assert.Contains(backend.Requests, r => r.Route == "POST /api/auth/logout" && r.Body!.Contains("\"refresh_token\":\"r2\""));
     }
 
     public static TheoryData<HttpStatusCode, string, string> Refusals => new()

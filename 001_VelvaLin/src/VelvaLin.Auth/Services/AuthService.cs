@@ -24,6 +24,9 @@ public sealed class AuthService : IAuthService
     // Запомнить ли сессию: задаётся при входе; refresh без входа в этом запуске идёт от сохранённого токена.
     private bool _rememberMe = true;
 
+    // Refresh-токен текущей сессии: без «запомнить» его нет в хранилище, а выход должен его отозвать.
+    private string? _refreshToken;
+
     public AuthService(IApiClient api, ITokenStorage tokenStorage, IHwidService hwidService)
     {
         _api          = api;
@@ -90,6 +93,7 @@ public sealed class AuthService : IAuthService
 
             // Сразу обновляем токен в ApiClient, чтобы следующие запросы шли с новым аксесс-токеном.
             _api.SetAccessToken(resp.AccessToken);
+            _refreshToken = resp.RefreshToken;
 
             // Сохраняем обновлённый refresh в защищённом хранилище — только если сессию просили запомнить.
             if (_rememberMe)
@@ -116,7 +120,7 @@ public sealed class AuthService : IAuthService
     {
         try
         {
-            var refresh = _tokenStorage.Load();
+            var refresh = _refreshToken ?? _tokenStorage.Load();
             if (!string.IsNullOrEmpty(refresh))
             {
                 var req = new LogoutRequest { RefreshToken = refresh };
@@ -170,10 +174,16 @@ public sealed class AuthService : IAuthService
 
         _api.SetAccessToken(resp.AccessToken);
         _rememberMe = rememberMe;
+        _refreshToken = resp.RefreshToken;
 
         if (rememberMe)
         {
             _tokenStorage.Save(resp.RefreshToken);
+        }
+        else
+        {
+            // Прежняя запомненная сессия не должна восстановиться при следующем запуске.
+            _tokenStorage.Clear();
         }
 
         return new AuthResult
