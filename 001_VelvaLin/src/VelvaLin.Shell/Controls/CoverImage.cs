@@ -83,7 +83,7 @@ public sealed class CoverImage : FrameworkElement
 
         string[] tokens = css.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         double x = Parse(tokens[0], horizontal: true);
-        double y = tokens.Length > 1 ? Parse(tokens[1], horizontal: false) : 0.5;
+        double y = Parse(tokens.Length > 1 ? tokens[1] : tokens[0], horizontal: false);
         return (x, y);
     }
 }
