@@ -75,6 +75,7 @@ public static class RemoteImages
     private static async Task DownloadAsync(Uri uri, string path)
     {
         await Downloads.WaitAsync().ConfigureAwait(false);
+        string? temp = null;
         try
         {
             // Пока ждали семафор, ту же картинку могла скачать параллельная загрузка.
@@ -92,7 +93,7 @@ public static class RemoteImages
             }
 
             Directory.CreateDirectory(Folder);
-            var temp = path + "." + Guid.NewGuid().ToString("N")[..8] + ".tmp";
+            temp = path + "." + Guid.NewGuid().ToString("N")[..8] + ".tmp";
             await using var source = await response.Content.ReadAsStreamAsync().ConfigureAwait(false);
             await using (var file = File.Create(temp))
             {
@@ -115,6 +116,12 @@ public static class RemoteImages
         finally
         {
             Downloads.Release();
+
+            // Недокачанный файл не должен копиться в кэше; после переноса удалять уже нечего.
+            if (temp is not null)
+            {
+                File.Delete(temp);
+            }
         }
     }
 
