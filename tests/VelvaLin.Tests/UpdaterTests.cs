@@ -201,6 +201,28 @@ public sealed class UpdaterTests : IDisposable
     }
 
     [Fact]
+    public async Task A_full_disk_fails_the_file_at_once_and_blames_no_mirror()
+    {
+        if (!OperatingSystem.IsLinux()) return;
+        var data = Bytes(200_000, 15);
+        _mirror.Serve(A + "manifest.json", UpdaterMirror.Manifest("1", ("full.bin", data)));
+        _mirror.Serve(A + "full.bin", data);
+        _mirror.Serve(B + "full.bin", data);
+        var file = new ManifestFile { LocalPath = "full.bin", RemotePath = "full.bin", Size = 200_000, Hash = UpdaterMirror.Crc(data) };
+        var part = PartFileNaming.GetPartPath(
+            PartFileNaming.GetTempDirectory(Path.GetFullPath(Client), UpdaterOptionsLoader.Parse(TwoMirrors)), file);
+        Directory.CreateDirectory(Path.GetDirectoryName(part)!);
+        File.CreateSymbolicLink(part, "/dev/full");   // the part file sits on a disk with no space left
+
+        var result = await UpdateAsync();
+
+        Assert.Equal(UpdateOutcome.Failed, result.Outcome);
+        Assert.DoesNotContain("Обрыв соединения", Assert.Single(result.FailedFiles).Error);
+        Assert.Single(_mirror.Requests, r => r.Url == A + "full.bin");
+        Assert.DoesNotContain(_mirror.Requests, r => r.Url == B + "full.bin");
+    }
+
+    [Fact]
     public async Task Wrong_content_fails_integrity_and_the_interrupted_download_is_recorded()
     {
         var data = Bytes(1000, 13);

@@ -276,11 +276,15 @@ public sealed class ResumableFileDownloader : IResumableDownloader
 
             await using (output.ConfigureAwait(false))
             {
+                // Сбой записи в файл — локальная ошибка (например, нет места на диске), а не обрыв соединения.
+                var reading = false;
                 try
                 {
                     while (true)
                     {
+                        reading = true;
                         var read = await body.ReadAsync(buffer.AsMemory(0, BufferSize), ct).ConfigureAwait(false);
+                        reading = false;
                         if (read == 0)
                         {
                             break;
@@ -300,7 +304,7 @@ public sealed class ResumableFileDownloader : IResumableDownloader
                     // Часть данных ещё в .NET-овом буфере — перед сверкой длин иначе легко обрезать файл.
                     await output.FlushAsync(ct).ConfigureAwait(false);
                 }
-                catch (Exception ex) when (IsNetworkFailure(ex, ct, reading: true))
+                catch (Exception ex) when (reading && IsNetworkFailure(ex, ct, reading: true))
                 {
                     ct.ThrowIfCancellationRequested();
                     return Classify(uri, ex, "Обрыв соединения при скачивании");
