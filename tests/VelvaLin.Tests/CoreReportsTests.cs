@@ -163,6 +163,29 @@ public sealed class CoreReportsTests
         Assert.Single(tracked);
     }
 
+    [Fact]
+    public async Task Funnel_AStepMarkedOnAnotherThread_WaitsForTheSaveInProgress()
+    {
+        var state = new FunnelState();
+        var saved = new List<string>();
+        FirstRunFunnel funnel = null!;
+        Task other = Task.CompletedTask;
+        funnel = new FirstRunFunnel(state, () =>
+        {
+            if (saved.Count == 0 && other.IsCompleted)
+            {
+                other = Task.Run(() => funnel.Mark("client_found"));
+                other.Wait(200);
+            }
+            saved.Add(string.Join(",", state.Steps));
+        }, () => false, _ => { });
+
+        funnel.Mark("launch");
+        await other;
+
+        Assert.Equal(["launch", "launch,client_found"], saved);
+    }
+
     [Theory]
     [InlineData(@"C:\Users\p\Downloads\VelvaLin_ab12cd34 (1).exe", "ab12cd34", @"C:\Users\p\Downloads\VelvaLin.exe")]
     [InlineData("/home/p/Downloads/velvalin-K3f9A2b1x.exe", "K3f9A2b1x", "/home/p/Downloads/VelvaLin.exe")]

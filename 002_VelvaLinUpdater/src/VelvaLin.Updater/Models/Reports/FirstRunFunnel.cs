@@ -53,8 +53,8 @@ public sealed class FirstRunFunnel
             if (_state.Steps.Contains(step, StringComparer.Ordinal)) return;
             _state.Steps.Add(step);
             order = _state.Steps.Count;
+            _save();
         }
-        _save();
 
         if (!_hasConsent()) return;
         _track(LauncherEvent.Create("funnel") with
